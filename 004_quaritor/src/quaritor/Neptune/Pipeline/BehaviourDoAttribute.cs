@@ -1,0 +1,12 @@
+using System;
+
+namespace quaritor.Neptune.Pipeline
+{
+    /// <summary>
+    /// Marker attribute that takes no data.
+    /// </summary>
+    public class BehaviourDoAttribute : Attribute
+    {
+        
+    }
+}

@@ -1,0 +1,16 @@
+using DiveCANNetwork.DiveCAN;
+
+namespace QUARAREL.Device.Communication.DataLink
+{
+    /// <summary>
+    /// Passes raw message bytes to the DCCP1 message parser.
+    /// </summary>
+    public class Dccp1MessageParserAdapter : IDataLinkMessageParser
+    {
+        public IDiveCANLinkMessage ParseMessage(byte[] bytes)
+        {
+            var message = DiveCANLinkMessageDCCP1.Parse(bytes); 
+            return message;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using DiveCANNetwork.DiveCAN;
+
+namespace QUARAREL.Device.Communication.DataLink
+{
+    /// <summary>
+    /// Passes raw message bytes to the DCCP2 message parser.
+    /// </summary>
+    public class Dccp2MessageParserAdapter : IDataLinkMessageParser
+    {
+        public IDiveCANLinkMessage ParseMessage(byte[] bytes)
+        {
+            var message = DiveCANLinkMessageDCCP2.Parse(bytes);
+
+            return message;
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+
+namespace QUARAREL.Device.Communication.ProtocolChunking
+{
+    public static class DiveCanDccp2Chunker
+    {
+        public const int BluetoothTransportHeaderBytes = 3;
+
+        /// <summary>
+        /// Splits data into pieces of at most mtuSize minus three bytes without adding any header;
+        /// null or empty input yields an empty list.
+        /// </summary>
+        public static List<byte[]> ChunkData(byte[] data, int mtuSize)
+        {
+            List<byte[]> protocolAppChunks = new List<byte[]>();
+            if (data == null || data.Length == 0)
+            {
+                return protocolAppChunks;
+            }
+            byte[] remainingAppData = data;
+            int pos = 0;
+            int app_additionalBytesOffsetPerChunk = mtuSize - BluetoothTransportHeaderBytes;
+            while (pos < remainingAppData.Length)
+            {
+                // The last piece takes whatever remains, so only it can be shorter than the
+                // maximum.
+                int chunkSize = remainingAppData.Length - pos;
+                if (chunkSize > app_additionalBytesOffsetPerChunk)
+                {
+                    chunkSize = app_additionalBytesOffsetPerChunk;
+                }
+                byte[] chunkData = new byte[chunkSize];
+                Array.Copy(remainingAppData, pos, chunkData, 0, chunkSize);
+                pos += chunkSize;
+                protocolAppChunks.Add(chunkData);
+            }
+            return protocolAppChunks;
+        }
+    }
+}
