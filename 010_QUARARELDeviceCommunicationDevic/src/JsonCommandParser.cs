@@ -41,6 +41,7 @@ public class JsonCommandParser
             case "stopscan":
             case "scantypes":
             case "bondeddevices":
+            case "version":
                 // These commands need no arguments, so the base object is returned.
                 return command;
             case "scan":
@@ -67,6 +68,8 @@ public class JsonCommandParser
                 return ParseCommandWithArgs<DisconnectCommand>(input);
             case "upload_catalog":
                 return ParseCommandWithArgs<SetCatalogCommand>(input);
+            case "set_log_level":
+                return ParseCommandWithArgs<SetLogLevelCommand>(input);
             // The bridge never receives unknown names from here, as they end as null.
             default:
                 Console.WriteLine(JsonConvert.SerializeObject(new CommandError

@@ -11,7 +11,7 @@ namespace DiveCANNetwork.UDS
         private int _blockCounter;
         private byte[] _data;
 
-        public TransferDataMessage(int blockCounter, byte[] data)
+        public TransferDataMessage(int blockCounter, byte[] data = null)
         {
             _blockCounter = blockCounter;
             _data = data;
