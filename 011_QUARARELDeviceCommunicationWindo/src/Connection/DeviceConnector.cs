@@ -125,7 +125,7 @@ public class DeviceConnector : IDeviceConnector
         var dccp2ServiceId = Guid.Parse("9313B260-84D8-45D1-8CCB-BBB3B185AA28");
         // The probe order sets the protocol priority: Dccp2, then Dccp2 with pairing, then the
         // PCHMP service, then Dccp1. A device that offers several of these gets the first match.
-        if (ConnectorUtilities.TryFindProtocolService(discoveredServices, Dccp2Connection.ProtocolId, out var dccp2Uuid, out var dccp2Service))
+        if (ConnectorUtilities.TryFindProtocolService(discoveredServices, Resources.ProtocolDccp2, out var dccp2Uuid, out var dccp2Service))
         {
             return await ConnectToDccp2Service(
                 bluetoothLeDevice,
@@ -133,7 +133,7 @@ public class DeviceConnector : IDeviceConnector
                 dccp2Uuid);
         }
 
-        if (ConnectorUtilities.TryFindProtocolService(discoveredServices, Dccp2ConnectionWithPairing.ProtocolId, out var dccp2StormUuid, out var dccp2StormService))
+        if (ConnectorUtilities.TryFindProtocolService(discoveredServices, Resources.ProtocolDccp2Storm, out var dccp2StormUuid, out var dccp2StormService))
         {
             return await ConnectToDccp2Service(
                 bluetoothLeDevice,
@@ -151,7 +151,7 @@ public class DeviceConnector : IDeviceConnector
                             getPinFunc);
         }
 
-        if (ConnectorUtilities.TryFindProtocolService(discoveredServices, Dccp1Connection.ProtocolId, out var dccp1Uuid, out var dccp1Service))
+        if (ConnectorUtilities.TryFindProtocolService(discoveredServices, Resources.ProtocolDccp1, out var dccp1Uuid, out var dccp1Service))
         {
             return await ConnectToDccp1Service(
                 bluetoothLeDevice,

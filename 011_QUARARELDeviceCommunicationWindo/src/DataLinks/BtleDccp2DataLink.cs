@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices.WindowsRuntime;
 using DiveCANNetwork.DiveCAN;
-using QUARAREL.Device.Communication.Common.Requests;
 using QUARAREL.Device.Communication.Common.Responses;
 using QUARAREL.Device.Communication.DataLink;
 using QUARAREL.Device.Communication.Discovery;
@@ -60,7 +59,8 @@ public class BtleDccp2DataLink : IDeviceDataLink, IDisposable
         // Subscribers are told before Dispose runs, so they may still query this link while the
         // handler runs.
         OnDeviceDisconnected?.Invoke(this, sender.BluetoothAddress.ToString("X"));
-        // Unhooking here as well as in Dispose is harmless; removing a handler twice is a no-op.
+        // Only this callback unhooks itself, so the disconnect that Dispose causes still reaches
+        // subscribers.
         sender.ConnectionStatusChanged -= DisconnectCallback;
         Dispose();
     }
@@ -251,12 +251,11 @@ public class BtleDccp2DataLink : IDeviceDataLink, IDisposable
         // see the link as closed.
         _disposed = true;
 
-        // Services are captured before the handlers are removed and anything is disposed, since
+        // Services are captured before the handler is removed and anything is disposed, since
         // the characteristics reach them through their Service property.
         GattDeviceService writeServiceToDispose = _writeCharacteristic.Service;
         GattDeviceService listenerServiceToDispose   =  _listenerCharacteristic.Service;
 
-        _bluetoothLEDevice.ConnectionStatusChanged -= DisconnectCallback;
         _listenerCharacteristic.ValueChanged       -= OnBtleValueChanged;
         
         try { writeServiceToDispose?.Dispose(); }

@@ -15,6 +15,11 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
     {
         private const string AepDeviceAddress = "System.Devices.Aep.DeviceAddress";
 
+        /// <summary>
+        /// Its int value, 1, is the classic connection type that DeviceConnector pairs with.
+        /// </summary>
+        public const DevicePairingProtectionLevel ProtectionLevel = DevicePairingProtectionLevel.None;
+
         public static async Task<PairingResult> EnsurePairedBeforeServiceDiscoveryAsync(
             BluetoothLEDevice bluetoothLeDevice,
             Func<PinCommand, string> getBtlePinFunc)

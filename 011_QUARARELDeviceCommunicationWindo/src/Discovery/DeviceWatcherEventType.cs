@@ -1,6 +1,5 @@
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Enumeration;
-using Windows.Devices.WiFi;
 using Windows.Networking;
 
 namespace QUARAREL.Device.Communication.Windows10.Discovery
