@@ -49,6 +49,7 @@ namespace Windows.Devices
             Address = ulong.Parse(spec.Address, NumberStyles.HexNumber);
             Paired = spec.Paired;
             PairingKind = Enum.Parse<DevicePairingKinds>(spec.PairingKind);
+            DiveComputer = new DiveComputer(this);
         }
 
         public DeviceSpec Spec { get; }
@@ -57,8 +58,7 @@ namespace Windows.Devices
         public DevicePairingKinds PairingKind { get; }
         public string Id => (Spec.LowEnergy ? "BluetoothLE#" : "Bluetooth#") + Address.ToString("X");
 
-        /// <summary>Frames written to the device, as they arrived.</summary>
-        public List<byte[]> Written { get; } = new();
+        public DiveComputer DiveComputer { get; }
 
         /// <summary>The open RFCOMM connection of a classic device: what the device sends.</summary>
         public ByteStream? SocketInput { get; set; }
@@ -87,10 +87,16 @@ namespace Windows.Devices
         }
 
         /// <summary>Takes the bytes a host wrote to one of the device's services.</summary>
-        public void Receive(ServiceSpec service, byte[] bytes)
+        public void Receive(ServiceSpec service, byte[] bytes) => DiveComputer.Receive(service, bytes);
+
+        /// <summary>Sends bytes on a characteristic to the hosts that listen to it.</summary>
+        public void Notify(Guid characteristicUuid, byte[] bytes)
         {
-            lock (Written)
-                Written.Add(bytes);
+            List<GattCharacteristic> listening;
+            lock (_subscribers)
+                listening = _subscribers.Where(c => c.Uuid == characteristicUuid).ToList();
+            foreach (var characteristic in listening)
+                characteristic.Notify(bytes);
         }
     }
 

@@ -71,6 +71,8 @@ public class ProgramTests
         run.WaitFor("scanfinished");
         run.Send("{\"CommandName\":\"connect\",\"ReceiptNumber\":4,\"DeviceID\":\"A1B2C3D4E501\",\"ConnectionKind\":2}");
         run.WaitFor("\"ReceiptNumber\":4");
+        run.Send("{\"CommandName\":\"sendblock\",\"ReceiptNumber\":8,\"DeviceID\":\"A1B2C3D4E501\",\"Data\":\"/4AEACKAEMA=\"}");
+        run.WaitFor("blockready");
         run.Send("{\"CommandName\":\"disconnect\",\"ReceiptNumber\":5,\"DeviceID\":\"A1B2C3D4E501\"}");
         run.WaitFor("devicedisconnected");
         run.Send("{\"CommandName\":\"devices\",\"ReceiptNumber\":6}");
@@ -83,6 +85,8 @@ public class ProgramTests
         Assert.Contains("{\"EventName\":\"devicediscovered\",\"Payload\":{\"Id\":\"A1B2C3D4E501\"", output);
         Assert.DoesNotContain("Heart Rate Strap", output);
         Assert.Contains("{\"ReceiptNumber\":4,\"Payload\":{\"DeviceId\":\"A1B2C3D4E501\",\"ConnectionKind\":2,\"ConnectionProtocol\":1,\"Success\":true", output);
+        Assert.Contains("{\"ReceiptNumber\":8,\"Payload\":{\"Success\":true", output);
+        Assert.Contains("{\"EventName\":\"blockready\",\"Payload\":\"A1B2C3D4E501\"}", output);
         Assert.Contains("{\"EventName\":\"devicedisconnected\",\"Payload\":\"A1B2C3D4E501\"}", output);
         Assert.Contains("{\"ReceiptNumber\":6,\"Payload\":[]}", output);
         Assert.Contains("{\"ErrorCode\":2,\"ErrorMessage\":\"Unknown command: fly\"}", output);

@@ -89,8 +89,31 @@ public class StandInJobTests
     }
 
     [Fact]
+    public async Task SentFramesComeBackWholeAsBlocks()
+    {
+        var links = new ConnectedDeviceLinks();
+        var handlers = new HumanConsoleCommandHandlers(new DeviceDiscoverer(), new DeviceConnector(_ => null), links, new HumanInterfacePairing(1));
+        await Printed(() => handlers.ConnectAsync(new[] { "A1B2C3D4E505", "1" }));
+
+        var sent = await Printed(() => handlers.SendBlockAsync(new[] { "A1B2C3D4E505", "FF800400228010C0" }));
+        var odd = await Printed(() => handlers.SendBlockAsync(new[] { "A1B2C3D4E505", "FF8" }));
+        await Task.Delay(300);
+        var blocks = await Printed(() => handlers.GetBlocksAvailableAsync(new[] { "A1B2C3D4E505" }));
+        var read = await Printed(() => handlers.ReadBlockAsync(new[] { "A1B2C3D4E505", "2000" }));
+        var none = await Printed(() => handlers.ReadBlockAsync(new[] { "A1B2C3D4E505", "100" }));
+        await Printed(() => handlers.DisconnectAsync(new[] { "A1B2C3D4E505" }));
+
+        Assert.StartsWith("Sent:{\"Success\":true", sent);
+        Assert.StartsWith("Frame data is invalid", odd);
+        Assert.Equal("Frames ready to read: 1", blocks.Trim());
+        Assert.Equal("read:80FF0B00628010" + Convert.ToHexString(System.Text.Encoding.ASCII.GetBytes("SN-0005")) + "C0", read.Trim());
+        Assert.Contains("Timeout exceeded", none);
+    }
+
+    [Fact]
     public async Task Dccp2ConnectPairsWithThePinFirstWhenTheCatalogListsTheName()
     {
+        Assert.True((await DevicePairing.UnpairAsync("A1B2C3D4E502", 2)).Success);
         Assert.False((await DevicePairing.PairDeviceAsync("A1B2C3D4E502", 2, _ => "999999")).Success);
 
         var catalog = CatalogLib.LoadBluetoothOperationCatalogFromJson(Resources.GetDefaultCatalogJson());
@@ -120,6 +143,7 @@ public class StandInJobTests
     [Fact]
     public async Task ConfirmPinMatchPairsOnlyWhenTheShownPinIsConfirmed()
     {
+        Assert.True((await DevicePairing.UnpairAsync("A1B2C3D4E503", 2)).Success);
         Assert.False((await DevicePairing.PairDeviceAsync("A1B2C3D4E503", 2, _ => "000000")).Success);
         PinCommand shown = null;
         var paired = await DevicePairing.PairDeviceAsync("A1B2C3D4E503", 2, request => { shown = request; return request.Pin; });
