@@ -1,3 +1,4 @@
+using QUARAREL.Device.Communication.Connection;
 using QUARAREL.Device.Communication.Discovery;
 using QUARAREL.Device.Communication.Windows10.Extensions;
 using Windows.Devices.Bluetooth;
@@ -46,14 +47,14 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
 
         public Task<StartScanResult> ScanForDevicesAsync(int scanType)
         {
-            string selector;
+            string protocolId;
             switch (scanType)
             {
                 case ScanMode.Classic:
-                    selector = BluetoothDevice.GetDeviceSelectorFromPairingState(false);
+                    protocolId = DEVICE_UUIDS.BtClassicProtocolId;
                     break;
                 case ScanMode.Ble:
-                    selector = BluetoothLEDevice.GetDeviceSelectorFromPairingState(false);
+                    protocolId = DEVICE_UUIDS.BtLeProtocolId;
                     break;
                 default:
                     return Task.FromResult(new StartScanResult
@@ -64,8 +65,8 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
                     });
             }
 
-            // Paired and unpaired devices alike: only the protocol clause of the selector is kept.
-            var protocolFilter = selector.Substring(0, selector.IndexOf(" AND ", StringComparison.Ordinal));
+            // Paired and unpaired devices alike, of the protocol that the scan type names.
+            var protocolFilter = $"System.Devices.Aep.ProtocolId:=\"{{{protocolId}}}\"";
             var watcher = DeviceInformation.CreateWatcher(protocolFilter, RequestedProperties, DeviceInformationKind.AssociationEndpoint);
             var kind = DeviceInformationKind.AssociationEndpoint;
             watcher.Added += (sender, info) => Enqueue(new PendingDeviceWatcherEvent(DeviceWatcherEventType.Added, kind, info));
@@ -80,7 +81,7 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
                 previous = _watcher;
                 _watcher = watcher;
                 _scanType = scanType;
-                _devices.Clear();
+                _pending = _pending.ContinueWith(_ => _devices.Clear(), TaskScheduler.Default);
             }
             previous?.Stop();
             watcher.Start();
