@@ -67,8 +67,8 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
 
             // Paired and unpaired devices alike, of the protocol that the scan type names.
             var protocolFilter = $"System.Devices.Aep.ProtocolId:=\"{{{protocolId}}}\"";
-            var watcher = DeviceInformation.CreateWatcher(protocolFilter, RequestedProperties, DeviceInformationKind.AssociationEndpoint);
             var kind = DeviceInformationKind.AssociationEndpoint;
+            var watcher = DeviceInformation.CreateWatcher(protocolFilter, RequestedProperties, kind);
             watcher.Added += (sender, info) => Enqueue(new PendingDeviceWatcherEvent(DeviceWatcherEventType.Added, kind, info));
             watcher.Updated += (sender, update) => Enqueue(new PendingDeviceWatcherEvent(DeviceWatcherEventType.Updated, kind, update));
             watcher.Removed += (sender, update) => Enqueue(new PendingDeviceWatcherEvent(DeviceWatcherEventType.Removed, kind, update));
