@@ -87,11 +87,13 @@ public class ChunkingTests
             return Task.FromResult(new DataLinkSendResult { Success = true });
         }
 
-        public Task<DisconnectDeviceResult> DisconnectAsync() => Task.FromResult(new DisconnectDeviceResult { Success = true });
+        public Task<DisconnectDeviceResult> DisconnectAsync()
+        {
+            DeviceDisconnected?.Invoke(this, "A1");
+            return Task.FromResult(new DisconnectDeviceResult { Success = true });
+        }
 
         public void Receive(byte[] bytes) => DataReceived?.Invoke(this, bytes);
-
-        public void Drop() => DeviceDisconnected?.Invoke(this, "A1");
     }
 
     [Fact]
@@ -120,7 +122,7 @@ public class ChunkingTests
 
         string gone = null;
         link.OnDeviceDisconnected += (s, id) => gone = id;
-        channel.Drop();
+        Assert.True((await link.Disconnect()).Success);
         Assert.Equal("A1", gone);
     }
 

@@ -151,7 +151,6 @@ namespace QUARAREL.Device.Communication.DataLink
         public async Task<DisconnectDeviceResult> Disconnect()
         {
             _profile.Channel.DataReceived -= OnDataReceived;
-            _profile.Channel.DeviceDisconnected -= OnChannelDeviceDisconnected;
 
             var result = await _profile.Channel.DisconnectAsync();
             return result;
