@@ -34,7 +34,10 @@ public class DiveCanFrameTests
         var parsed = DiveCANLinkMessageDCCP2.Parse(frame.Concat(new byte[] { 9, 9 }).ToArray());
         Assert.Equal(300, parsed.Data.Length);
         Assert.Equal(7, parsed.Data[299]);
-        Assert.Null(DiveCANLinkMessageDCCP2.Parse(new byte[] { 1, 2, 3, 0, 0 }));
+        Assert.Empty(DiveCANLinkMessageDCCP2.Parse(new DiveCANLinkMessageDCCP2(1, 2, 3, new byte[0]).DataGram).Data);
+        Assert.Null(DiveCANLinkMessageDCCP2.Parse(new byte[] { 1, 2, 3, 0 }));
+        // A declared length past the bytes that came is a frame cut short.
+        Assert.Null(DiveCANLinkMessageDCCP2.Parse(new byte[] { 1, 2, 3, 0, 2, 9 }));
     }
 
     [Fact]
@@ -49,6 +52,7 @@ public class DiveCanFrameTests
         // An unknown byte after ESC is kept.
         Assert.Equal(new byte[] { 0x07 }, SLIPUtil.Decode(new byte[] { 0xDB, 0x07, 0xC0 }));
         Assert.Null(SLIPUtil.Decode(new byte[] { 0x01, 0x02 }));
+        Assert.Null(SLIPUtil.Decode(new byte[] { 0x01, 0xDB }));
         Assert.Null(SLIPUtil.Decode(new byte[0]));
     }
 

@@ -41,6 +41,13 @@ public class JsonCommandParserTests
         Assert.Contains("\"ErrorCode\":1", malformedOut);
         Assert.Contains("Malformed Command", malformedOut);
 
+        foreach (var empty in new[] { "", "null" })
+        {
+            var (none, noneOut) = Parse(empty);
+            Assert.Null(none);
+            Assert.Contains("\"ErrorCode\":1", noneOut);
+        }
+
         var (badArgs, badArgsOut) = Parse("{\"CommandName\":\"readblock\",\"Timeout\":\"soon\"}");
         Assert.Null(badArgs);
         Assert.Contains("\"ErrorCode\":1", badArgsOut);

@@ -1,8 +1,12 @@
 using System.Text;
+using System.Threading.Channels;
+using DiveCANNetwork.DiveCAN;
+using DiveCANNetwork.SLIP;
 using DiveCANNetwork.UDS;
 using QUARAREL.Device.Communication.Common;
 using QUARAREL.Device.Communication.Connection;
 using QUARAREL.Device.Communication.DataLink;
+using QUARAREL.Device.Communication.Discovery;
 using QUARAREL.Device.Communication.Windows10.Connection;
 using QUARAREL.Device.Communication.Windows10.Discovery;
 using Xunit;
@@ -55,15 +59,17 @@ public class TransportTests
     {
         var link = await Connect("A1B2C3D4E501");
         var progress = new List<int>();
+        var directions = new List<TransferDirection>();
         var data = Enumerable.Range(0, 300).Select(i => (byte)(i % 200 + 1)).ToArray();
         var download = await DiveCANTransport.DownloadAsync(Target, DiveCANTransport.DATA_FORMAT_DEFAULT, 0x70000000, data, link,
-            (s, e) => progress.Add(e.BytesTransferred));
+            (s, e) => { progress.Add(e.BytesTransferred); directions.Add(e.Direction); });
         await link.Disconnect();
 
         Assert.True(download.Success, download.ErrorMessage);
         Assert.True(download.Response);
         Assert.Null(download.NegativeResponse);
         Assert.Equal(new[] { 128, 256, 300 }, progress);
+        Assert.All(directions, d => Assert.Equal(TransferDirection.Send, d));
     }
 
     [Fact]
@@ -98,5 +104,81 @@ public class TransportTests
         Assert.False(unexpected.Success);
         Assert.Contains("Unexpected ServiceMessage", unexpected.ErrorMessage);
         await link.Disconnect();
+    }
+
+    /// <summary>A link whose device answers with the UDS replies a test queues, as DCCP2 frames.</summary>
+    private class ScriptedLink : IDeviceDataLink
+    {
+        private readonly Channel<byte[]> _frames = Channel.CreateUnbounded<byte[]>();
+        public int Sent { get; private set; }
+        public int ConnectionKind => 2;
+        public int ConnectionProtocol => 2;
+        public int BlocksReady => _frames.Reader.Count;
+        public event EventHandler<string> OnDeviceDisconnected;
+        public event EventHandler OnBlockReady;
+
+        public void Reply(params byte[] uds) => _frames.Writer.TryWrite(SLIPUtil.Encode(new DiveCANLinkMessageDCCP2(Target, 0xFF, 0, uds).DataGram));
+
+        public void Drop() => OnDeviceDisconnected?.Invoke(this, "A1");
+
+        public Task<DataLinkSendResult> SendAsync(byte[] bytes)
+        {
+            Sent++;
+            return Task.FromResult(new DataLinkSendResult { Success = true });
+        }
+
+        public async Task<DataLinkReadResult<byte[]>> ReadFrameAsync(int timeoutMs)
+        {
+            try
+            {
+                return new DataLinkReadResult<byte[]> { Success = true, Data = await _frames.Reader.ReadAsync(new CancellationTokenSource(timeoutMs).Token) };
+            }
+            catch (OperationCanceledException)
+            {
+                return new DataLinkReadResult<byte[]> { ErrorCode = ExitCodes.TimeOutErrorCode };
+            }
+        }
+
+        public Task<DisconnectDeviceResult> Disconnect() => Task.FromResult(new DisconnectDeviceResult { Success = true });
+
+        public IDiveCANLinkMessage ParseMessage(byte[] bytes) => DiveCANLinkMessageDCCP2.Parse(bytes);
+    }
+
+    [Fact]
+    public async Task UploadGrowsItsBufferToABlockLargerThanTheRequestedSize()
+    {
+        var block = Enumerable.Repeat((byte)7, 100).ToArray();
+        var link = new ScriptedLink();
+        link.Reply(0x75, 0x20, 0x01, 0x02);
+        link.Reply(new byte[] { 0x76, 0x01 }.Concat(block).ToArray());
+        link.Reply(0x77);
+        var upload = await DiveCANTransport.UploadAsync(Target, DiveCANTransport.DATA_FORMAT_DEFAULT, 0, 1, link, null);
+        Assert.True(upload.Success, upload.ErrorMessage);
+        Assert.Equal(block, upload.Response);
+
+        link.Reply(0x75, 0x20, 0x01, 0x02);
+        link.Reply(new byte[] { 0x76, 0x01 }.Concat(block).ToArray());
+        link.Reply(0x77);
+        var uploadNew = await DiveCANTransport.UploadAsyncNEW(Target, DiveCANTransport.DATA_FORMAT_DEFAULT, 0, 0, link, b => b.Length > 0, null);
+        Assert.True(uploadNew.Success, uploadNew.ErrorMessage);
+        Assert.Equal(block, uploadNew.Response);
+    }
+
+    [Fact]
+    public async Task KeepAliveWaitsOutAReadAndLeavesAGoneLinkAlone()
+    {
+        var link = new ScriptedLink();
+        using (var keepAlive = new DataLinkKeepAlive(link))
+        {
+            var read = keepAlive.ReadFrameAsync(6000);
+            await Task.Delay(4500);
+            Assert.Equal(0, link.Sent);
+            link.Reply(0x62, 0x80, 0x10, 0x41);
+            Assert.True((await read).Success);
+
+            link.Drop();
+            Assert.True((await keepAlive.SendAsync(new byte[] { 1 })).Success);
+            Assert.False((await keepAlive.ReadFrameAsync(0)).Success);
+        }
     }
 }

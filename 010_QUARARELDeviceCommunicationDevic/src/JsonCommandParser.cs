@@ -20,8 +20,9 @@ public class JsonCommandParser
         Command? command;
         try
         {
-            // First pass reads only the base fields to find the command name.
-            command = JsonConvert.DeserializeObject<Command>(input);
+            // First pass reads only the base fields to find the command name. An empty line or a
+            // literal JSON null gives no command and is malformed too.
+            command = JsonConvert.DeserializeObject<Command>(input) ?? throw new JsonSerializationException();
         }
         catch (Exception)
         {
@@ -33,8 +34,7 @@ public class JsonCommandParser
             return null;
         }
 
-        // A literal JSON null deserializes to null without throwing, so command can be null here.
-        switch ((command!.CommandName ?? string.Empty).ToLowerInvariant())
+        switch ((command.CommandName ?? string.Empty).ToLowerInvariant())
         {
             case "devices":
             case "quit":

@@ -63,8 +63,9 @@ namespace DiveCANNetwork.DiveCAN
 
         public static IDiveCANLinkMessage Parse(byte[] dataGram)
         {
-            // Fewer than 6 bytes returns null. Bytes past the declared length are ignored.
-            if( dataGram == null || dataGram.Length < 6)
+            // Fewer than 5 bytes, or fewer data bytes than the declared length, returns null.
+            // Bytes past the declared length are ignored.
+            if( dataGram == null || dataGram.Length < 5)
             {
                 return null;
             }
@@ -72,6 +73,10 @@ namespace DiveCANNetwork.DiveCAN
             int targetAddress = dataGram[1];
             int messageType = dataGram[2];
             byte[] data = new byte[(dataGram[3] << 8) | dataGram[4]];
+            if (dataGram.Length < 5 + data.Length)
+            {
+                return null;
+            }
             Array.Copy(dataGram, 5, data , 0, data.Length);
 
             return new DiveCANLinkMessageDCCP2( sourceAddress, targetAddress, messageType, data);

@@ -86,6 +86,11 @@ namespace DiveCANNetwork.SLIP
                         break;
                     case ESC:
                         i++;
+                        if (i == data.Length)
+                        {
+                            // An ESC as the last byte is a frame cut short.
+                            return null;
+                        }
                         switch (data[i])
                         {
                             case ESC_END:

@@ -37,8 +37,8 @@ namespace DiveCANNetwork.UDS
         public static ReadDataByIdentifierMessage Parse( byte[] dataGram)
         {
 
-            if (dataGram != null && dataGram[0] == SERVICE_MESSAGE_ID &&
-                    dataGram.Length >= 3)
+            if (dataGram != null && dataGram.Length >= 3 &&
+                    dataGram[0] == SERVICE_MESSAGE_ID)
             {
 
                 // Any bytes after the third are ignored.

@@ -48,8 +48,8 @@ namespace DiveCANNetwork.UDS
         {
             // At least one record byte is needed, so a bare 3-byte reply returns null. 62 80 11 01
             // 02 gives identifier 0x8011 and records 01 02.
-            if (dataGram != null && dataGram[0] == SERVICE_MESSAGE_ID &&
-                    dataGram.Length >= 4)
+            if (dataGram != null && dataGram.Length >= 4 &&
+                    dataGram[0] == SERVICE_MESSAGE_ID)
             {
                 int dataIdentifier = (dataGram[2] | dataGram[1] << 8);
                 byte[] dataRecords = new byte[dataGram.Length -3];

@@ -43,7 +43,7 @@ namespace DiveCANNetwork.UDS
         {
             // Needs the 0x75 id and at least 3 bytes. A zero nibble gives a block length of 0. 75
             // 20 08 00 gives 2048.
-            if (dataGram != null && dataGram[0] == SERVICE_MESSAGE_ID && dataGram.Length >= 3)
+            if (dataGram != null && dataGram.Length >= 3 && dataGram[0] == SERVICE_MESSAGE_ID)
             {
                 int length = (dataGram[1] >> 4);
                 UInt32 maxBlockLength = 0;

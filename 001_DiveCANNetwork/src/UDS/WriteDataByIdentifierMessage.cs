@@ -49,8 +49,8 @@ namespace DiveCANNetwork.UDS
 
             // At least one record byte is needed, so a bare 3-byte request returns null. 2E 90 20
             // 01 gives identifier 0x9020 and record 01.
-            if (dataGram != null && dataGram[0] == SERVICE_MESSAGE_ID &&
-                    dataGram.Length >= 4)
+            if (dataGram != null && dataGram.Length >= 4 &&
+                    dataGram[0] == SERVICE_MESSAGE_ID)
             {
 
                 int dataIdent = (dataGram[2] | (dataGram[1]) << 8);

@@ -41,8 +41,8 @@ namespace DiveCANNetwork.UDS
         {
             // Bytes past the third are ignored. Anything shorter, or with another id, returns
             // null.
-            if (dataGram != null && dataGram[0] == SERVICE_MESSAGE_ID &&
-                    dataGram.Length >= 3)
+            if (dataGram != null && dataGram.Length >= 3 &&
+                    dataGram[0] == SERVICE_MESSAGE_ID)
             {
                 int dataIdentifier = (dataGram[2] | dataGram[1] << 8);
                 return new WriteDataByIdentifierResponse(dataIdentifier);

@@ -2,7 +2,8 @@ namespace QUARAREL.Device.Communication.Common
 {
     public enum TransferDirection
     {
-        Receive
+        Receive,
+        Send
     }
 
     /// <summary>

@@ -175,9 +175,7 @@ namespace QUARAREL.Device.Communication.Connection
 
                 totalBytesSent += blockToSend.Length;
 
-                // Progress is reported as TransferDirection.Receive here even though this method
-                // sends data. Listeners that filter on direction will see it as a receive.
-                onProgress?.Invoke(null, new TransferProgressEventArgs(TransferDirection.Receive, totalBytesSent, dataBytes.Length));
+                onProgress?.Invoke(null, new TransferProgressEventArgs(TransferDirection.Send, totalBytesSent, dataBytes.Length));
 
                 // The block sequence counter starts at 1, runs up to 0xFF, then wraps to 0, never
                 // back to 1. So blocks are numbered 1..255, 0, 1.... The same wrap is used in both
@@ -241,8 +239,15 @@ namespace QUARAREL.Device.Communication.Connection
                 return new DiveCANResponse<RequestDownloadResponse>().PropagateErrorFrom(decodeResult);
             }
             IDiveCANLinkMessage dccMessage = dataLink.ParseMessage(decodeResult.Data);
-            // Unlike the transfer-data and RDBI handlers, this does not check ParseMessage's
-            // result for null before indexing into it.
+            if (dccMessage == null || dccMessage.Data.Length == 0)
+            {
+                return new DiveCANResponse<RequestDownloadResponse>
+                {
+                    Success = false,
+                    ErrorCode = RESPONSE_PARSE_FAIL,
+                    ErrorMessage = "[DiveCANTransport] Error: DiveCAN link message format incorrect."
+                };
+            }
             byte priorityAndServiceTag = dccMessage.Data[0];
             switch (priorityAndServiceTag)
             {
@@ -330,7 +335,7 @@ namespace QUARAREL.Device.Communication.Connection
             Logger.Debug($"Upload Async: Addr:'{memAddress}' Size:'{memSize}', Size*3:'{memSize * 3}', dataFormat:'{dataFormat}'");
 
             // Starts at three times memSize because blocks can bring in more than memSize bytes.
-            // If memSize is 0 the array starts empty and relies on the doubling below.
+            // If memSize is 0 the array starts empty and relies on the resize below.
             byte[] receivedBytes = new byte[memSize * 3]; // x3, *2 is too small in some occasions
             int totalBytesReceived = 0;
 
@@ -383,8 +388,9 @@ namespace QUARAREL.Device.Communication.Connection
                 // Increase received data array if not large enough, this should be a last resort as we only increase in blockLengths of 255
                 if (receivedBytes.Length <= totalBytesReceived + response.Response.Data.Length)
                 {
-                    Logger.Debug($"Resizing bytes! {totalBytesReceived} + {response.Response.Data.Length} = {totalBytesReceived + response.Response.Data.Length} > {receivedBytes.Length}, so now {receivedBytes.Length * 2}");
-                    Array.Resize(ref receivedBytes, receivedBytes.Length * 2);
+                    var newLength = Math.Max(receivedBytes.Length * 2, totalBytesReceived + response.Response.Data.Length);
+                    Logger.Debug($"Resizing bytes! {totalBytesReceived} + {response.Response.Data.Length} = {totalBytesReceived + response.Response.Data.Length} > {receivedBytes.Length}, so now {newLength}");
+                    Array.Resize(ref receivedBytes, newLength);
                 }
 
                 response.Response.Data.CopyTo(receivedBytes, totalBytesReceived);
@@ -499,8 +505,9 @@ namespace QUARAREL.Device.Communication.Connection
 				// Increase received data array if not large enough, this should be a last resort as we only increase in blockLengths of 255
 				if (receivedBytes.Length <= totalBytesReceived + response.Response.Data.Length)
 				{
-					Logger.Debug($"Resizing bytes! {totalBytesReceived} + {response.Response.Data.Length} = {totalBytesReceived + response.Response.Data.Length} > {receivedBytes.Length}, so now {receivedBytes.Length*2}");
-					Array.Resize(ref receivedBytes, receivedBytes.Length * 2);
+					var newLength = Math.Max(receivedBytes.Length * 2, totalBytesReceived + response.Response.Data.Length);
+					Logger.Debug($"Resizing bytes! {totalBytesReceived} + {response.Response.Data.Length} = {totalBytesReceived + response.Response.Data.Length} > {receivedBytes.Length}, so now {newLength}");
+					Array.Resize(ref receivedBytes, newLength);
 				}
 
 				response.Response.Data.CopyTo(receivedBytes, totalBytesReceived);
@@ -571,6 +578,15 @@ namespace QUARAREL.Device.Communication.Connection
                 return new DiveCANResponse<RequestTransferExitResponse>().PropagateErrorFrom(decodeResult);
             }
             IDiveCANLinkMessage dccMessage = dataLink.ParseMessage(decodeResult.Data);
+            if (dccMessage == null || dccMessage.Data.Length == 0)
+            {
+                return new DiveCANResponse<RequestTransferExitResponse>
+                {
+                    Success = false,
+                    ErrorCode = RESPONSE_PARSE_FAIL,
+                    ErrorMessage = "[DiveCANTransport] Error: DiveCAN link message format incorrect."
+                };
+            }
             if (dccMessage.Data[0] == 0x77)// *w*  Request Transfer Exit Response
             {
                 RequestTransferExitResponse requestTransferExitResponse = RequestTransferExitResponse.Parse(dccMessage.Data);
@@ -615,6 +631,15 @@ namespace QUARAREL.Device.Communication.Connection
                 return new DiveCANResponse<RequestUploadResponse>().PropagateErrorFrom(decodeResult);
             }
             IDiveCANLinkMessage dccMessage = dataLink.ParseMessage(decodeResult.Data);
+            if (dccMessage == null || dccMessage.Data.Length == 0)
+            {
+                return new DiveCANResponse<RequestUploadResponse>
+                {
+                    Success = false,
+                    ErrorCode = RESPONSE_PARSE_FAIL,
+                    ErrorMessage = "[DiveCANTransport] Error: DiveCAN link message format incorrect."
+                };
+            }
             byte priorityAndServiceTag = dccMessage.Data[0];
             switch (priorityAndServiceTag)
             {
@@ -678,7 +703,7 @@ namespace QUARAREL.Device.Communication.Connection
                 return new DiveCANResponse<TransferDataResponse>().PropagateErrorFrom(decodeResult);
             }
             IDiveCANLinkMessage dcMessage = dataLink.ParseMessage(decodeResult.Data);
-            if (dcMessage == null)
+            if (dcMessage == null || dcMessage.Data.Length == 0)
             {
                 return new DiveCANResponse<TransferDataResponse>
                 {
@@ -753,7 +778,7 @@ namespace QUARAREL.Device.Communication.Connection
                 return new DiveCANResponse<ReadDataByIdentifierResponse>().PropagateErrorFrom(decodeResult);
             }
             IDiveCANLinkMessage dccMessage = dataLink.ParseMessage(decodeResult.Data);
-            if (dccMessage == null)
+            if (dccMessage == null || dccMessage.Data.Length == 0)
             {
                 return new DiveCANResponse<ReadDataByIdentifierResponse>
                 {
@@ -821,9 +846,15 @@ namespace QUARAREL.Device.Communication.Connection
                 return new DiveCANResponse<WriteDataByIdentifierResponse>().PropagateErrorFrom(decodeResult);
             }
             IDiveCANLinkMessage dccMessage = dataLink.ParseMessage(decodeResult.Data);
-
-            // There is no null check on dccMessage before it is indexed, unlike in
-            // ExpectRdbiResponse.
+            if (dccMessage == null || dccMessage.Data.Length == 0)
+            {
+                return new DiveCANResponse<WriteDataByIdentifierResponse>
+                {
+                    Success = false,
+                    ErrorCode = RESPONSE_PARSE_FAIL,
+                    ErrorMessage = "[DiveCANTransport] Error: DiveCAN link message format incorrect."
+                };
+            }
             byte priorityAndServiceTag = dccMessage.Data[0];
 
             switch (priorityAndServiceTag)

@@ -20,6 +20,7 @@ namespace QUARAREL.Device.Communication.DataLink
         };
         private readonly byte[] _keepAliveMsgSN = new byte[] { 0xFF, 0x80, 0x04, 0x00, 0x22, 0x80, 0x10, 0xC0 };
         private bool _sendingFirmware;
+        private bool _disconnected;
 
         public int ConnectionKind => _dataLink.ConnectionKind;
         public int ConnectionProtocol => _dataLink.ConnectionProtocol;
@@ -38,9 +39,10 @@ namespace QUARAREL.Device.Communication.DataLink
                 OnBlockReady?.Invoke(sender, args);
             };
             // The timer is stopped and disposed on disconnect, so this wrapper sends no more
-            // keep-alives afterwards.
+            // keep-alives afterwards and later reads and sends leave it stopped.
             _dataLink.OnDeviceDisconnected += (sender, data) =>
             {
+                _disconnected = true;
                 _keepAliveTimer.Stop();
                 _keepAliveTimer.Dispose();
                 OnDeviceDisconnected?.Invoke(sender, data);
@@ -63,7 +65,7 @@ namespace QUARAREL.Device.Communication.DataLink
 
         void RestartTimer()
         {
-            if (_sendingFirmware) return;
+            if (_sendingFirmware || _disconnected) return;
             _keepAliveTimer.Stop();
             _keepAliveTimer.Start();
             _keepAliveTimer.Enabled = true;
@@ -76,12 +78,12 @@ namespace QUARAREL.Device.Communication.DataLink
         }
 
         /// <summary>
-        /// The timer is restarted as soon as the read task is created, not when the read finishes.
+        /// The timer is restarted when the read finishes, so no keep-alive reads while it waits.
         /// </summary>
-        public Task<DataLinkReadResult<byte[]>> ReadFrameAsync(int timeoutMs)
+        public async Task<DataLinkReadResult<byte[]>> ReadFrameAsync(int timeoutMs)
         {
             PauseTimer();
-            var result = _dataLink.ReadFrameAsync(timeoutMs);
+            var result = await _dataLink.ReadFrameAsync(timeoutMs);
             RestartTimer();
             return result;
         }
