@@ -86,7 +86,7 @@ public class PipelineTests
         Assert.Null(BatchFactory.CreateBatches(typeof(ItemsContext), new ItemsContext(), 2));
         // A shorter array runs out before the largest collection.
         context.Names = new[] { "a" };
-        Assert.Throws<ArgumentOutOfRangeException>(() => BatchFactory.CreateBatches<NamedItemsContext>(context, 2));
+        Assert.Equal(new[] { 1, 0, 0 }, BatchFactory.CreateBatches<NamedItemsContext>(context, 2).Select(b => b.Names.Length));
         context.Names = new[] { "a", "b", "c", "d", "e" };
 
         batches[0].Items.Add(9);
@@ -95,6 +95,65 @@ public class PipelineTests
         Assert.Equal(new[] { "a", "b", "c", "d", "e" }, merged.Names);
         var single = new List<IContext> { batches[2] };
         Assert.Same(batches[2], BatchFactory.Merge(context, single));
+    }
+
+    public class TaggedContext : BasePipelineContext
+    {
+        public ICollection<int> Tags { get; set; } = new List<int>();
+        [BatchIgnore]
+        public List<int> Kept { get; set; } = new List<int>();
+    }
+
+    public class FixedTaggedContext : TaggedContext
+    {
+        public List<int> Fixed { get; } = new List<int>();
+    }
+
+    [Fact]
+    public void BatchFactoryMergesInterfaceTypedGetterOnlyAndIgnoredCollections()
+    {
+        var tagged = new TaggedContext { Tags = new List<int> { 1, 2, 3 } };
+        Assert.Equal(new[] { 2, 1 }, BatchFactory.CreateBatches<TaggedContext>(tagged, 2).Select(b => b.Tags.Count));
+
+        var context = new FixedTaggedContext { Tags = new List<int> { 1, 2, 3 }, Kept = new List<int> { 7 } };
+        context.Fixed.Add(5);
+        var first = new FixedTaggedContext { Tags = new List<int> { 1, 2 } };
+        first.Fixed.Add(5);
+        var second = new FixedTaggedContext { Tags = new List<int> { 3 } };
+        second.Fixed.Add(6);
+        var merged = (FixedTaggedContext)BatchFactory.Merge(context, new List<IContext> { first, second });
+
+        Assert.Equal(new[] { 1, 2, 3 }, merged.Tags);
+        Assert.Equal(new[] { 7 }, merged.Kept);
+        Assert.Equal(new[] { 5, 6 }, merged.Fixed);
+    }
+
+    public class ThrowOnOneBehaviour : IBehaviour
+    {
+        [Run]
+        public async Task RunAsync(ItemsContext context, PipeContext pipe)
+        {
+            await Task.Yield();
+            if (context.Items.Contains(1))
+                throw new InvalidOperationException("one is not allowed");
+            context.Items[0] *= 10;
+        }
+    }
+
+    [Fact]
+    public async Task AThrowingBatchIsReportedAndStopsTheQueuedOnesWhenAsked()
+    {
+        foreach (var terminate in new[] { false, true })
+        {
+            var pipeline = new NeptunePipeline(new ThrowOnOneBehaviour()) { BatchSize = 1, TerminateOnException = terminate };
+            var context = new ItemsContext { Items = new List<int> { 1, 2, 3 } };
+
+            var response = await PipelineProcessesAsync.ProcessPipelineOperation(typeof(RunAttribute), pipeline, context);
+
+            Assert.Contains(response.Messages, m => m.Code == -1 && m.Description == "one is not allowed");
+            Assert.Equal(terminate ? new[] { 1, 2, 3 } : new[] { 1, 20, 30 }, response.ContextAs<ItemsContext>().Items);
+            Assert.Equal(terminate, response.Messages.Any(m => m.Description.StartsWith("Batch processing cancelled")));
+        }
     }
 
     private class TestEvent : IEvent

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
+using System.Linq;
 
 
 namespace quaritor.Neptune
@@ -88,13 +89,14 @@ namespace quaritor.Neptune
         /// </summary>
         public void Invoke(Type type, T iEvent)
         {
-            _allEventObservers.ForEach(
+            // Copies are walked, so a listener may add listeners while an event is dispatched.
+            _allEventObservers.ToList().ForEach(
                 x => x.OnEvent(iEvent));
             
             if (!_eventObservers.ContainsKey(type))
                 return;
 
-            foreach (var eventObserver in _eventObservers[type])
+            foreach (var eventObserver in _eventObservers[type].ToList())
             {
                 // Object.Equals compares ids by value for boxed numbers and strings; a null id
                 // matches only a null event id.

@@ -33,6 +33,10 @@ namespace quaritor.Neptune.Behaviours
                 // The store lists ids only when the request carries none.
                 idsToWorkWith = await _store.GetNIds(context.SubjectType, context.PropData );
             }
+            else
+            {
+                idsToWorkWith.AddRange(context.Ids);
+            }
 
             // Except drops ids already held and also collapses duplicates. For example, store ids
             // a, b, b, c with b already known gives a fetch of a and c.

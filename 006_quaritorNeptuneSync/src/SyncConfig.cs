@@ -40,7 +40,7 @@ public class SyncConfig
     {
         if(obj == null)
         {
-            throw new ArgumentNullException($"The {name} cannot be null");
+            throw new ArgumentNullException(name, $"The {name} cannot be null");
         }
     }
     void EnsureDeltaType(Type storeDeltaType)

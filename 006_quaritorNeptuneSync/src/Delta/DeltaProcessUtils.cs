@@ -42,12 +42,13 @@ namespace quaritor.Neptune.Sync.Delta
 
             updateDeltas = MergeDeltas(existingDeltas, updateDeltas);
 
-            // Every updated item is assumed to be an ISyncableObject with a matching delta; an
-            // unchanged item has no delta, so delta is null there and the Merge call on it fails.
+            // Every updated item is assumed to be an ISyncableObject; an unchanged item has no
+            // delta and keeps its timestamps.
             updatedItems.ForEach(toUpdate =>
             {
                 var syncable = toUpdate as ISyncableObject;
                 var delta = updateDeltas.FirstOrDefault(x => NeptuneId.Value(x) == NeptuneId.Value(syncable));
+                if (delta == null) return;
 
                 var mergedTs = TimestampsDelta.Merge(syncable.UnixTimeStamps, delta.UnixTimeStamps);
 
@@ -158,7 +159,7 @@ namespace quaritor.Neptune.Sync.Delta
             foreach (var updateDelta in newDeltas)
             {
                 var existingDelta = existingDeltas.FirstOrDefault(x => x.Id == updateDelta.Id);
-                var merged = MergeDelta(existingDelta, updateDelta);
+                var merged = MergeDelta(updateDelta, existingDelta);
 
                 returnDeltas.Add(merged);
             }

@@ -38,7 +38,7 @@ namespace quaritor.Neptune.Sync.Delta
             {
                 // A missing original is replaced by a default instance, so every non-default field
                 // of the new object counts as a difference.
-                left = ActivateComplexType(right.GetType(), activateComplexType);
+                left = ActivateComplexType(right?.GetType(), activateComplexType);
             }
 
             CompareObjects(left, right, "", differences, visited, activateComplexType);
@@ -53,7 +53,8 @@ namespace quaritor.Neptune.Sync.Delta
                 return;
             }
 
-            if (visited.Contains(right))
+            // A value that became null is tracked by its old object, so null never enters the set.
+            if (visited.Contains(right ?? left))
             {
                 return;
             }
@@ -68,15 +69,15 @@ namespace quaritor.Neptune.Sync.Delta
                 if (Equals(right, left)) return;
 
                 // Drops the leading dot of a top-level property path; a top-level simple value
-                // reaches this line with an empty path, and indexing it fails.
-                if (currentPath[0] == '.') currentPath = currentPath.Substring(1);  
+                // keeps its empty path.
+                if (currentPath.StartsWith(".")) currentPath = currentPath.Substring(1);  
 
                 // Only the new value is recorded; a value that became null is recorded as null.
                 differences[currentPath] = right;
                 return;
             }
 
-            visited.Add(right);
+            visited.Add(right ?? left);
 
             if (right is System.Collections.IEnumerable rightList && !(right is string))
             {

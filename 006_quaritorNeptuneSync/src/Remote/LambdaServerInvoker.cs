@@ -13,11 +13,11 @@ namespace quaritor.Neptune.Sync.Remote
         /// </summary>
         private const string REGION = "us-east-1";
 
-        public Task<InvokeResponse> Invoke(string apiFunction, AccessCredentials credentials, string payload)
+        public async Task<InvokeResponse> Invoke(string apiFunction, AccessCredentials credentials, string payload)
         {
             // Reads the key, secret and session token straight from credentials, so credentials
             // must not be null.
-            LambdaInvoker.InvokeLambdaFunction(
+            var result = await LambdaInvoker.InvokeLambdaFunctionAsync(
                     credentials.AccessKeyId,
                     credentials.SecretAccessKey,
                     credentials.SessionToken,
@@ -26,13 +26,11 @@ namespace quaritor.Neptune.Sync.Remote
                     payload
                     );
 
-            // The result is built without reading anything from the call above, and JsonPayload
-            // holds the request payload that was sent.
-            return Task.FromResult(
-                    new InvokeResponse {
+            // JsonPayload holds the body the function returned.
+            return new InvokeResponse {
                         Code = 0,
                         Message = "Success",
-                        JsonPayload = payload});
+                        JsonPayload = result};
         }
     }
 }

@@ -48,7 +48,8 @@ namespace quaritor.Neptune.Sync.Remote
 
                 var response = ObjectJsonExtension.FromJson<QueryResponse<T>>(invokeResponse.JsonPayload);
                 nextToken = response.NextToken;
-                // Throws if a page arrives with null Items.
+                // An error page may arrive with no Items.
+                response.Items = response.Items ?? new T[0];
                 items.AddRange(response.Items);
                 allResults = response;
                 if (onProgressCallback != null)

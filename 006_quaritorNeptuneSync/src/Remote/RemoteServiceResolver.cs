@@ -27,9 +27,11 @@ namespace quaritor.Neptune.Sync.Remote
         /// </summary>
         public static async Task<List<T>> GetTableDataAsyncTask<T>(string accountName, AccessCredentials credentials, string credentialToken, List<string> ids, Action<Response, int, int, T[]> onProgressCallback = null)
         {
+            // Entries come back as JSON tokens, which are converted to T; a failed response has no
+            // Datas and adds nothing.
             return (from x in await GetTableDataAsyncTask<T>(accountName, credentials, credentialToken, ids, new string[] { }, onProgressCallback)
-                    from y in x.Datas
-                    select (T)y).ToList();
+                    from y in x.Datas ?? new object[0]
+                    select y is Newtonsoft.Json.Linq.JToken token ? token.ToObject<T>() : (T)y).ToList();
         }
 
         /// <summary>
@@ -54,12 +56,12 @@ namespace quaritor.Neptune.Sync.Remote
                 pstring = RemoteServiceOp.PayloadInjector.InjectBasics(pstring);
 
                 var invokeResponse = await RemoteServiceOp.ServerInvoker.Invoke(NeptuneSync.APIFunctionMap[SYNC_TABLE_RESOLVER_ID], credentials, pstring);
-                // On a failed invoke, count is not advanced, so the same ids are retried on the
-                // next loop pass.
+                // A failed invoke ends the loop with its error response, as the call sent every id
+                // left.
                 if (invokeResponse.Code != 0)
                 {
                     responses.Add(new Response { Code = invokeResponse.Code, Message = "LAMBDA_INVOKE_ERROR(" + invokeResponse.Message + ")" });
-                    continue;
+                    break;
                 }
 
                 var convError = ParseTableResponse(invokeResponse.JsonPayload, out TableResolverResponse<TStoreDelta> remoteResponse);
@@ -67,14 +69,13 @@ namespace quaritor.Neptune.Sync.Remote
                 if (convError != null)
                 {
                     responses.Add(new Response { Code = invokeResponse.Code, Message = "JSON_PARSE_ERROR(" + convError.Message + ")" });
-                    continue;
+                    break;
                 }
                 else if (!remoteResponse.Success)
                 {
-                    // An unsuccessful resolver reply adds an empty Response and retries the same
-                    // batch.
+                    // An unsuccessful resolver reply adds an empty Response and ends the loop.
                     responses.Add(new Response());
-                    continue;
+                    break;
                 }
 
                 try

@@ -24,9 +24,9 @@ namespace quaritor.Neptune.Sync.Remote
             // we're better off doing this than sending back udatedAt times
             if (localChangedIds != null && localChangedIds.Count > 0)
             {
-                // This replaces the last condition, the live-record filter, rather than adding to
-                // it.
+                // Added after the live-record filter, which stays.
                 var newac = new { Op = "NIN", Args = new object[] { tableMapInfo.SortKey, localChangedIds } };
+                Array.Resize(ref conditions, conditions.Length + 1);
                 conditions[conditions.Length-1] = newac;
             }
             

@@ -156,7 +156,7 @@ namespace quaritor.Neptune.Pipeline
 
         /// <summary>
         /// A shorter collection runs out before the largest one. count then goes to zero or below,
-        /// so its batch is empty, and Array.CreateInstance throws on a negative length.
+        /// so its batch is empty.
         /// </summary>
         private static object GetBatchForProperty(PropertyInfo prop, object originalCollection, int batchIndex, int batchSize)
         {
@@ -170,10 +170,11 @@ namespace quaritor.Neptune.Pipeline
             {
                 var array = (Array)originalCollection;
                 int start = batchIndex * batchSize;
-                int count = Math.Min(batchSize, array.Length - start);
+                int count = Math.Max(0, Math.Min(batchSize, array.Length - start));
 
                 Array batchArray = Array.CreateInstance(collectionType.GetElementType(), count);
-                Array.Copy(array, start, batchArray, 0, count);
+                if (count > 0)
+                    Array.Copy(array, start, batchArray, 0, count);
                 return batchArray;
             }
             
@@ -215,7 +216,7 @@ namespace quaritor.Neptune.Pipeline
             }
             // Interface types cannot be created by Activator, so items are gathered into a List<T>
             // first.
-            if (collectionType.IsGenericType && typeof(IEnumerable<>).IsAssignableFrom(collectionType.GetGenericTypeDefinition()))
+            if (collectionType.IsGenericType && typeof(IEnumerable).IsAssignableFrom(collectionType))
             {
                 // Handle generic IEnumerable<T>
                 Type elementType = collectionType.GetGenericArguments()[0];
@@ -295,6 +296,9 @@ namespace quaritor.Neptune.Pipeline
             {
                 if (IsPrimitive(prop)) 
                     continue; // set value may not work on primitives
+                // Batches never got a marked property, so the base keeps its own.
+                if (Attribute.IsDefined(prop, typeof(BatchIgnoreAttribute)))
+                    continue;
 
                 if (typeof(IEnumerable).IsAssignableFrom(prop.PropertyType) || prop.PropertyType.IsArray)
                 {
@@ -302,11 +306,16 @@ namespace quaritor.Neptune.Pipeline
                     {
                         prop.SetValue(context, Array.CreateInstance(prop.PropertyType.GetElementType(), 0));
                     }
+                    else if (!prop.CanWrite)
+                    {
+                        // A getter-only collection is emptied in place.
+                        (prop.GetValue(context) as IList)?.Clear();
+                    }
                     else
                     {
-                        // Interface-typed properties cannot be created here, so Activator throws
-                        // for them.
-                        prop.SetValue(context, Activator.CreateInstance(prop.PropertyType));
+                        // An interface type cannot be created, so it is left null and the merge
+                        // takes the first batch's collection.
+                        prop.SetValue(context, prop.PropertyType.IsInterface ? null : Activator.CreateInstance(prop.PropertyType));
                     }
                 }
             }
@@ -319,7 +328,7 @@ namespace quaritor.Neptune.Pipeline
 
             foreach (var prop in properties)
             {
-                if (!IsIEnumerable(prop))
+                if (!IsIEnumerable(prop) || Attribute.IsDefined(prop, typeof(BatchIgnoreAttribute)))
                     continue;
 
                 var batchValue = prop.GetValue(batch);

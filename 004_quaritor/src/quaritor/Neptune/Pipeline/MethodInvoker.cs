@@ -12,13 +12,11 @@ namespace quaritor.Neptune.Pipeline
         {
             // Type checking
             var targetType = target.GetType();
-            // executeMethod is used here before its null check, so a null method throws
-            // NullReferenceException first.
-            var paramTypes = executeMethod.GetParameters().Select(p => p.ParameterType).ToArray();
-            var contextTypes = executeMethod.GetGenericArguments();
-
             if (executeMethod == null)
                 throw new InvalidOperationException("ExecuteMethod not found processing for type '" + targetType.FullName + "'.");
+
+            var paramTypes = executeMethod.GetParameters().Select(p => p.ParameterType).ToArray();
+            var contextTypes = executeMethod.GetGenericArguments();
             
             var returnType = executeMethod.ReturnType;
             // Awaits Task results. A Task<T> result is read through reflection because T is only

@@ -80,6 +80,13 @@ namespace quaritor.Neptune.Pipeline
                 // Waits here before starting each batch, so with a limit of 2 and 5 batches the
                 // third starts only when one of the first two finishes.
                 await semaphore.WaitAsync();
+                if (cancellationTokenSource.IsCancellationRequested)
+                {
+                    // A batch asked to terminate: the queued batches are not started, and this
+                    // cancelled task makes the wait below report it.
+                    tasks.Add(Task.FromCanceled(cancellationTokenSource.Token));
+                    break;
+                }
                 tasks.Add(GetSemaphoreTaskAsync(pipeline, methodExecutionAttribute, taskData, cancellationTokenSource, semaphore));
             }
             try
@@ -127,10 +134,11 @@ namespace quaritor.Neptune.Pipeline
             {
                 var m = "NeptunePipeline: Critical Error in " + pipeline.GetType().Name +
                                     ": " + e.Message + "\n------------- Stack Trace Below -------------";
+                // Recorded as a message, as the pre and post steps do, so the caller sees it.
+                taskData.PipeContext.AddMessage(e.Message, -1);
                 Logger.LogError(m);
                 Logger.LogException(e);
-                // The token is cancelled but not passed to any task; batches already running go on
-                // to finish.
+                // Batches already running go on to finish; queued ones are not started.
                 if (pipeline.TerminateOnException) cancellationTokenSource.Cancel();
             }
             finally
@@ -142,8 +150,8 @@ namespace quaritor.Neptune.Pipeline
         }
 
         /// <summary>
-        /// Throws on the first error message once termination on message errors is on; batch
-        /// callers log this exception, while pre and post steps record it as a message.
+        /// Throws on the first error message once termination on message errors is on; callers
+        /// record this exception as a message.
         /// </summary>
         private static void TerminateOnBehaviourError(List<Message> messages, 
             bool terminateOnBehaviourError)
