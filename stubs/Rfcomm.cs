@@ -53,7 +53,7 @@ namespace Windows.Networking.Sockets
     }
 
     /// <summary>An RFCOMM connection: what is written reaches the device, what it sends is read.</summary>
-    public sealed class StreamSocket : IOutputStream
+    public sealed class StreamSocket : IOutputStream, IDisposable
     {
         private RadioDevice? _device;
 
@@ -71,6 +71,9 @@ namespace Windows.Networking.Sockets
             _device = device;
             return true;
         });
+
+        /// <summary>The socket lets go of its connection; later writes fail.</summary>
+        public void Dispose() => _device = null;
 
         Task<uint> IOutputStream.WriteAsync(byte[] bytes) => Radio.Run(() =>
         {

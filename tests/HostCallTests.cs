@@ -53,6 +53,8 @@ public class HostCallTests
         Assert.True(repaired.Success);
         Assert.Equal(1, (await DevicePairing.UnpairAsync("A1:B2", 2)).ErrorCode);
         Assert.Equal(2, (await DevicePairing.UnpairAsync("A1B2C3D4E501", 3)).ErrorCode);
+        Assert.Equal(1, (await DevicePairing.UnpairAsync("A1B2C3D4E599", 1)).ErrorCode);
+        Assert.Equal(1, (await DevicePairing.UnpairAsync("A1B2C3D4E599", 2)).ErrorCode);
     }
 
     [Fact]

@@ -30,6 +30,8 @@ public sealed class ProgramRun : IDisposable
 
     public string Output { get { lock (_output) return _output.ToString(); } }
 
+    public int ExitCode => _process.ExitCode;
+
     public void Send(string line) => _process.StandardInput.WriteLine(line);
 
     /// <summary>Waits until the output holds the text, and fails after ten seconds.</summary>
@@ -45,9 +47,13 @@ public sealed class ProgramRun : IDisposable
         return Output;
     }
 
+    /// <summary>Sends the quit line, or with null closes the program's input, and waits for the end.</summary>
     public string Quit(string quit = "quit")
     {
-        Send(quit);
+        if (quit == null)
+            _process.StandardInput.Close();
+        else
+            Send(quit);
         if (!_process.WaitForExit(10000))
             throw new TimeoutException("The program did not quit. Output:\n" + Output);
         _process.WaitForExit();

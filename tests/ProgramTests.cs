@@ -32,7 +32,7 @@ public class ProgramTests
         catalog["discovery"]!["device_broadcast_names"] = new JArray();
         var other = Path.Combine(folder, "other.json");
         File.WriteAllText(other, catalog.ToString());
-        File.WriteAllText(Path.Combine(folder, "catalog-location"), other);
+        File.WriteAllText(Path.Combine(folder, "catalog-location"), other + Environment.NewLine);
 
         using var run = new ProgramRun(folder);
         run.Send("scan 2");
@@ -40,6 +40,22 @@ public class ProgramTests
         Assert.Contains("\"Name\":\"Dive Unit Four\"", output);
         Assert.DoesNotContain("Dive Unit One", output);
         run.Quit();
+    }
+
+    [Fact]
+    public void BothModesEndAtTheEndOfTheirInput()
+    {
+        foreach (var (args, version, answer) in new[]
+                 {
+                     (new string[0], "version", "API Version 3"),
+                     (new[] { "--json" }, "{\"CommandName\":\"version\",\"ReceiptNumber\":1}", "{\"ReceiptNumber\":1,\"Payload\":3}"),
+                 })
+        {
+            using var run = new ProgramRun(ProgramRun.NewFolder(), args);
+            run.Send(version);
+            Assert.Contains(answer, run.Quit(null));
+            Assert.Equal(0, run.ExitCode);
+        }
     }
 
     [Fact]

@@ -153,5 +153,8 @@ public class StandInJobTests
 
         Assert.Equal(1, (await DevicePairing.PairDeviceAsync("0xA1", 2, _ => null)).ErrorCode);
         Assert.Equal(2, (await DevicePairing.PairDeviceAsync("A1B2C3D4E503", 5, _ => null)).ErrorCode);
+        // No device answers at this address.
+        Assert.False((await DevicePairing.PairDeviceAsync("A1B2C3D4E599", 2, _ => null)).Success);
+        Assert.False((await DevicePairing.PairDeviceAsync("A1B2C3D4E599", 1, _ => null)).Success);
     }
 }

@@ -104,6 +104,7 @@ public class TransportTests
         Assert.False(unexpected.Success);
         Assert.Contains("Unexpected ServiceMessage", unexpected.ErrorMessage);
         await link.Disconnect();
+        Assert.Equal(9, (await DiveCANTransport.SendRDBIAsync(Target, DiveCANDataIdentifier.SerialNumber, link)).ErrorCode);
     }
 
     /// <summary>A link whose device answers with the UDS replies a test queues, as DCCP2 frames.</summary>

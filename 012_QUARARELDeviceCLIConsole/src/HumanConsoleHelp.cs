@@ -97,7 +97,7 @@ internal static class HumanConsoleHelp
 		System.Console.WriteLine("Available Commands: (type help commandName for more info)");
 		System.Console.WriteLine();
 		System.Console.WriteLine("Discovery");
-		System.Console.WriteLine("\tblocks");
+		System.Console.WriteLine("\tscantypes");
 		System.Console.WriteLine("\tscan");
 		System.Console.WriteLine("\tstopscan");
 		System.Console.WriteLine("\tbondeddevices");

@@ -71,12 +71,12 @@ internal sealed class HumanConsoleInterface
 		Console.InputEncoding = Encoding.UTF8;
 
 		var input = string.Empty;
-		// The loop ends only on a line equal to "quit" ignoring case; surrounding spaces keep it
-		// running.
+		// The loop ends on a line equal to "quit" ignoring case, or at the end of input; surrounding
+		// spaces keep it running.
 		while (!string.Equals(input, "quit", StringComparison.OrdinalIgnoreCase))
 		{
-			// A null from ReadLine, at end of input, becomes empty so the loop keeps polling.
-			input = Console.ReadLine() ?? string.Empty;
+			// A null from ReadLine, at end of input, ends the loop as quit does.
+			input = Console.ReadLine() ?? "quit";
 			if (!string.IsNullOrWhiteSpace(input))
 			{
 				ExecuteCommand(input);

@@ -36,8 +36,12 @@ namespace QUARAREL.Device.CLIConsole
 			Command command;
 			do
 			{
-				// An unparseable line yields null, which is skipped and never ends the loop.
-				command = JsonCommandParser.ParseJsonCommand(Console.ReadLine());
+				// An unparseable line yields null, which is skipped and never ends the loop; the end
+				// of input ends it, as quit does.
+				string line = Console.ReadLine();
+				if (line == null)
+					break;
+				command = JsonCommandParser.ParseJsonCommand(line);
 				if (command != null)
 				{
 					if (string.Equals(command.CommandName, "upload_catalog", StringComparison.OrdinalIgnoreCase))

@@ -40,11 +40,11 @@ public static class OperationCatalogSupport
 	}
 
 	/// <summary>
-	/// A file named "catalog-location" in the working directory overrides the path; its whole text
-	/// is used as the path, untrimmed.
+	/// A file named "catalog-location" in the working directory overrides the path; its text,
+	/// trimmed of spaces and line breaks, is used as the path.
 	/// </summary>
 	internal static string GetCatalogLocationPath()
 	{
-		return File.Exists("catalog-location") ? File.ReadAllText("catalog-location") : "./bluetooth-operation-catalog.json";
+		return File.Exists("catalog-location") ? File.ReadAllText("catalog-location").Trim() : "./bluetooth-operation-catalog.json";
 	}
 }

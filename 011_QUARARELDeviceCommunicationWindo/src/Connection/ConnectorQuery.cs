@@ -36,7 +36,8 @@ namespace QUARAREL.Device.Communication.Windows10.Connection
 
         private static async Task<QueryConnectionProtocolResult> QueryBTLEProtocol(ulong address)
         {
-            var bluetoothLEDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
+            // The query's own device handle and services are released on every return.
+            using var bluetoothLEDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
 
             if (bluetoothLEDevice == null)
             {
@@ -62,6 +63,10 @@ namespace QUARAREL.Device.Communication.Windows10.Connection
 
             // Retrieve list of services
             var serviceUuids = new HashSet<Guid>(serviceResult.Services.Select(service => service.Uuid));
+            foreach (var service in serviceResult.Services)
+            {
+                service.Dispose();
+            }
 
             if (Resources.GetProtocolServiceUuids("dccp2").Any(serviceUuid => serviceUuids.Contains(serviceUuid)))
             {

@@ -81,8 +81,11 @@ public class DeviceConnector : IDeviceConnector
             // or no classic device at all, falls through to the BLE path.
             if (bluetoothClassicDevice != null && bluetoothClassicDevice.ClassOfDevice.RawValue == BT_CLASSIC_CLASS_OF_DEVICE)
             {
+                // The classic path opens a device of its own, so the probe is released either way.
+                bluetoothClassicDevice.Dispose();
                 return await ConnectBTClassicAsync(addressString);
             }
+            bluetoothClassicDevice?.Dispose();
         }
         catch (Exception err)
         {
@@ -107,6 +110,7 @@ public class DeviceConnector : IDeviceConnector
         var preparePairingResult = await DevicePairing.EnsurePairedBeforeServiceDiscoveryAsync(bluetoothLeDevice, getPinFunc);
         if (!preparePairingResult.Success)
         {
+            bluetoothLeDevice.Dispose();
             return ConnectorUtilities.CreateConnectFailure(preparePairingResult.ErrorCode,
                 string.IsNullOrWhiteSpace(preparePairingResult.ErrorMessage)
                     ? "Could not pair before service discovery"
@@ -117,6 +121,7 @@ public class DeviceConnector : IDeviceConnector
         var gattFailure = ConnectorUtilities.CreateConnectFailureFromGattStatus(gattServicesResult.Status);
         if (gattFailure != null)
         {
+            bluetoothLeDevice.Dispose();
             return gattFailure;
         }
 
@@ -159,6 +164,7 @@ public class DeviceConnector : IDeviceConnector
                 dccp1Uuid);
         }
 
+        bluetoothLeDevice.Dispose();
         return ConnectorUtilities.CreateConnectFailure(ConnectorInformation.ERROR_CODE_CONNECT_SERVICE,
             $"Tordefen Service not found. Is this device really a tordefen?");
     }
@@ -451,6 +457,7 @@ public class DeviceConnector : IDeviceConnector
             var pairingResult = await DevicePairing.PairDeviceAsync(addressString, (int)DevicePairing.ProtectionLevel, command => "0000");
             if (!pairingResult.Success)
             {
+                bluetoothDevice.Dispose();
                 return ConnectorUtilities.CreateConnectFailure(pairingResult.ErrorCode, pairingResult.ErrorMessage);
             }
             rfcommServicesResult = await bluetoothDevice.GetRfcommServicesForIdAsync(RfcommServiceId.SerialPort);
@@ -458,6 +465,7 @@ public class DeviceConnector : IDeviceConnector
         }
         if (rfcommService == null)
         {
+            bluetoothDevice.Dispose();
             return ConnectorUtilities.CreateConnectFailure(ConnectorInformation.ERROR_CODE_CONNECT_FAILED, $"Could not connect to RFcomm Service ");
         }
 
@@ -470,6 +478,9 @@ public class DeviceConnector : IDeviceConnector
         }
         catch (Exception err)
         {
+            // A retry opens a new device and socket, so this attempt's are released first.
+            socket.Dispose();
+            bluetoothDevice.Dispose();
             if (retries > 0)
             {
                 await Task.Delay(TimeSpan.FromMilliseconds(500));

@@ -28,6 +28,7 @@ namespace QUARAREL.Device.Communication.Windows10.DataLinks
         private readonly object _btFrameBufferLock = new object();
         private readonly List<byte[]> _btFrameBuffer = new List<byte[]>();
         private readonly List<byte> _btFrameBufferChunk = new List<byte>();
+        private bool _disposed;
         public int ConnectionKind => 1;
         public int ConnectionProtocol => 1;
         public int BlocksReady => _btFrameBuffer.Count;
@@ -82,9 +83,9 @@ namespace QUARAREL.Device.Communication.Windows10.DataLinks
 
         public async Task readLoop()
         {
-            // The loop ends once the status leaves Connected; bytes still in the chunk without an
-            // end marker are never delivered.
-            while (_btDevice.ConnectionStatus == BluetoothConnectionStatus.Connected)
+            // The loop ends once the link is disconnected, the status leaves Connected or a read
+            // fails; bytes still in the chunk without an end marker are never delivered.
+            while (!_disposed && _btDevice.ConnectionStatus == BluetoothConnectionStatus.Connected)
             {
                 uint charCount = 256;
                 var data = new List<byte>();
@@ -97,22 +98,22 @@ namespace QUARAREL.Device.Communication.Windows10.DataLinks
                     var receivedProtocol = _reader.ReadBuffer(_reader.UnconsumedBufferLength).ToArray();
                     data.AddRange(receivedProtocol);
                 }
-                catch (Exception) { }
+                catch (Exception) { break; }
                 
                 if (data.Count != 0)
                 {
                     _btFrameBufferChunk.AddRange(data);
-                    // A frame is closed only when the last byte of a read is SLIP_END. If one read
-                    // ends mid-frame after an earlier frame's end byte, both stay in the chunk and
-                    // are stored later as one block.
-                    if (_btFrameBufferChunk[^1] == SLIP_END)
+                    // Each SLIP_END after at least one byte closes a frame, so one read may store
+                    // several; bytes after the last one wait in the chunk for the next read.
+                    int end;
+                    while (_btFrameBufferChunk.Count > 0 && (end = _btFrameBufferChunk.IndexOf(SLIP_END, 1)) > 0)
                     {
                         // The chunk list is touched only by this loop, but the frame list is
                         // shared with ReadFrameAsync, so only the handover is locked.
                         lock (_btFrameBufferLock)
                         {
-                            _btFrameBuffer.Add(_btFrameBufferChunk.ToArray());
-                            _btFrameBufferChunk.Clear();
+                            _btFrameBuffer.Add(_btFrameBufferChunk.GetRange(0, end + 1).ToArray());
+                            _btFrameBufferChunk.RemoveRange(0, end + 1);
                         }
                         // Raised outside the lock so handlers can call ReadFrameAsync without
                         // blocking the read loop.
@@ -146,7 +147,7 @@ namespace QUARAREL.Device.Communication.Windows10.DataLinks
                     }
                     // Frames already buffered are still returned after a disconnect; the error
                     // comes only once the buffer is empty.
-                    if (_btDevice.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
+                    if (_disposed || _btDevice.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
                     {
                         return new DataLinkReadResult<byte[]>
                         {
@@ -169,7 +170,7 @@ namespace QUARAREL.Device.Communication.Windows10.DataLinks
 
         public async Task<DisconnectDeviceResult> Disconnect()
         {
-            if (_btDevice.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
+            if (_disposed || _btDevice.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
             {
                 return new DisconnectDeviceResult
                 {
@@ -178,6 +179,8 @@ namespace QUARAREL.Device.Communication.Windows10.DataLinks
                     ErrorCode = (int)ErrorCode.COMPUTER_DISCONNECTED
                 };
             }
+            // The flag is set first, so no status is read from the disposed device.
+            _disposed = true;
             _btDevice.Dispose();
 
             return new DisconnectDeviceResult

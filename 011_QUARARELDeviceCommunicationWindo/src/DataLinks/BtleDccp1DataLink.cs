@@ -51,8 +51,8 @@ namespace QUARAREL.Device.Communication.Windows10.DataLinks
             _dualChannelCharacteristic = gattCharacteristic;
             ConnectionProtocol = connectionProtocol;
 
-            // Both handlers are attached here and stay attached for the life of the link, apart
-            // from the one-time removal in DisconnectCallback.
+            // Both handlers are attached here; DisconnectCallback removes the first and Disconnect
+            // the second.
             _bluetoothLEDevice.ConnectionStatusChanged += DisconnectCallback;
             _dualChannelCharacteristic.ValueChanged += OnBtleValueChanged;
         }
@@ -80,7 +80,7 @@ namespace QUARAREL.Device.Communication.Windows10.DataLinks
             Logging.Logger.Spam("Sending: " + bytes.ToHexString());
 
             // CONNECTION CONFIRMATION
-            if(_bluetoothLEDevice == null)
+            if(_bluetoothLEDevice == null || _dualChannelCharacteristic == null)
             {
                 return new DataLinkSendResult(){
                     Success = false,
@@ -254,8 +254,10 @@ namespace QUARAREL.Device.Communication.Windows10.DataLinks
 
         public async Task<DisconnectDeviceResult> Disconnect()
         {
-            // The characteristic is cleared before the status check, so after Disconnect, even one
-            // that reports already disconnected, SendAsync can no longer write.
+            // The characteristic is unhooked and cleared before the status check, so after
+            // Disconnect, even one that reports already disconnected, SendAsync can no longer write.
+            if (_dualChannelCharacteristic != null)
+                _dualChannelCharacteristic.ValueChanged -= OnBtleValueChanged;
             _dualChannelCharacteristic = null;
 
             if (_bluetoothLEDevice.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
@@ -268,8 +270,6 @@ namespace QUARAREL.Device.Communication.Windows10.DataLinks
                 };
             }
 
-            // Only the device is disposed; the ValueChanged subscription on the characteristic is
-            // left in place.
             _bluetoothLEDevice.Dispose();
 
             return new DisconnectDeviceResult()

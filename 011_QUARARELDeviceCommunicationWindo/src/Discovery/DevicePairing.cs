@@ -118,7 +118,7 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
                         // Only ProvidePin and ConfirmPinMatch are offered to the system. The
                         // handler still covers the other kinds in case one is requested.
                         var result = await PairDevice(
-                            btledevice.DeviceInformation,
+                            btledevice?.DeviceInformation,
                             DevicePairingKinds.ProvidePin | DevicePairingKinds.ConfirmPinMatch,
                             async (pairing, pairingRequest) =>
                             {
@@ -198,8 +198,8 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
                                 }
                             });
 
-                        // AlreadyPaired counts as success. A null result means PairDevice caught
-                        // an exception.
+                        // AlreadyPaired counts as success. A null result means the device was not
+                        // found or PairDevice caught an exception.
                         if (result != null
                             && (result.Status == DevicePairingResultStatus.Paired
                                 || result.Status == DevicePairingResultStatus.AlreadyPaired))
@@ -223,7 +223,7 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
                         BluetoothDevice btdevice = await BluetoothDevice.FromBluetoothAddressAsync(ui_address);
 
                         var result = await PairDevice(
-                            btdevice.DeviceInformation,
+                            btdevice?.DeviceInformation,
                             DevicePairingKinds.ProvidePin,
                             (pairing, eventArgs) =>
                             {
@@ -263,8 +263,8 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
         }
 
         /// <summary>
-        /// ErrorCode 1 means a bad address or a failed unpair, and 2 means an unsupported
-        /// connection type, the same codes PairDeviceAsync uses.
+        /// ErrorCode 1 means a bad address, a device not found or a failed unpair, and 2 means an
+        /// unsupported connection type, the same codes PairDeviceAsync uses.
         /// </summary>
         public static async Task<PairingResult> UnpairAsync(string addressString, int connectionType)
         {
@@ -288,14 +288,14 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
                 case 1: // classic
                     {
                         var bluetoothDevice = await BluetoothDevice.FromBluetoothAddressAsync(uiAddress);
-                        deviceInformation = bluetoothDevice.DeviceInformation;
+                        deviceInformation = bluetoothDevice?.DeviceInformation;
                         break;
                     }
 
                 case 2: // btle
                     {
                         var bluetoothLeDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(uiAddress);
-                        deviceInformation = bluetoothLeDevice.DeviceInformation;
+                        deviceInformation = bluetoothLeDevice?.DeviceInformation;
                         break;
                     }
 
@@ -308,6 +308,16 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
                             ErrorMessage = "Unsupported connection type. Cannot pair."
                         };
                     }
+            }
+
+            if (deviceInformation == null)
+            {
+                return new PairingResult
+                {
+                    Success = false,
+                    ErrorMessage = $"Could not find bluetooth device [{addressString}]",
+                    ErrorCode = 1
+                };
             }
 
             // A device that is not paired counts as unpaired, so repeated calls succeed.
@@ -356,13 +366,16 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
 
         /// <summary>
         /// Runs a custom pairing for the given kinds and requires encryption with authentication.
-        /// It returns null instead of throwing.
+        /// It returns null instead of throwing, and for a device that was not found.
         /// </summary>
         private static async Task<DevicePairingResult> PairDevice(
             DeviceInformation device,
             DevicePairingKinds acceptedPairingKinds,
             TypedEventHandler<DeviceInformationCustomPairing, DevicePairingRequestedEventArgs> onPairRequestHandler)
         {
+            if (device == null)
+                return null;
+
             // The handler must be attached before PairAsync, because the system raises
             // PairingRequested while that call is running.
             device.Pairing.Custom.PairingRequested += onPairRequestHandler;
@@ -378,6 +391,10 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
             catch (Exception)
             {
                 return null;
+            }
+            finally
+            {
+                device.Pairing.Custom.PairingRequested -= onPairRequestHandler;
             }
         }
 

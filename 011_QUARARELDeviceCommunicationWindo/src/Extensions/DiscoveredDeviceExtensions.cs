@@ -46,14 +46,12 @@ namespace QUARAREL.Device.Communication.Windows10.Extensions
             if (bluetoothDevice == null)
               throw new Exception("Unable to get bluetooth device with Id " + deviceInformation?.Id);
 
-            // Connected is always false when the device opens, while the fallback paths read
-            // IsConnected from the properties.
             var result = new DiscoveredDevice
             {
               Id = bluetoothDevice.BluetoothAddress.ToString("X"),
               Name = deviceInformation.Name,
               Bonded = deviceInformation.Pairing.IsPaired,
-              Connected = false,
+              Connected = GetBoolProperty(deviceInformation.Properties, AepIsConnected),
               ConnectionKind = ConnectionKindEnum.Classic,
               SignalStrength = signalStrength,
               ServiceUUID = discoveredDevice.ServiceUUID
@@ -91,7 +89,7 @@ namespace QUARAREL.Device.Communication.Windows10.Extensions
               Id = bluetoothLeDevice.BluetoothAddress.ToString("X"),
               Name = deviceInformation.Name,
               Bonded = deviceInformation.Pairing.IsPaired,
-              Connected = false,
+              Connected = GetBoolProperty(deviceInformation.Properties, AepIsConnected),
               ConnectionKind = ConnectionKindEnum.Ble,
               SignalStrength = signalStrength,
               ServiceUUID = discoveredDevice.ServiceUUID
@@ -103,15 +101,15 @@ namespace QUARAREL.Device.Communication.Windows10.Extensions
           }
           catch (Exception)
           {
-            // Unlike the classic fallback, this one and the final return leave SignalStrength and
-            // ServiceUUID at their defaults.
             return new DiscoveredDevice
             {
               Id = deviceInformation.Id,
               Name = deviceInformation.Name,
               Bonded = deviceInformation.Pairing.IsPaired,
               Connected = GetBoolProperty(deviceInformation.Properties, AepIsConnected),
-              ConnectionKind = ConnectionKindEnum.Unknown
+              ConnectionKind = ConnectionKindEnum.Unknown,
+              SignalStrength = signalStrength,
+              ServiceUUID = discoveredDevice.ServiceUUID
             };
           }
         }
@@ -123,7 +121,8 @@ namespace QUARAREL.Device.Communication.Windows10.Extensions
         Name = deviceInformation.Name,
         Bonded = deviceInformation.Pairing.IsPaired,
         Connected = GetBoolProperty(deviceInformation.Properties, AepIsConnected),
-        ConnectionKind = ConnectionKindEnum.Unknown
+        ConnectionKind = ConnectionKindEnum.Unknown,
+        ServiceUUID = discoveredDevice.ServiceUUID
       };
     }
 
