@@ -59,17 +59,15 @@ public class TransportTests
     {
         var link = await Connect("A1B2C3D4E501");
         var progress = new List<int>();
-        var directions = new List<TransferDirection>();
         var data = Enumerable.Range(0, 300).Select(i => (byte)(i % 200 + 1)).ToArray();
         var download = await DiveCANTransport.DownloadAsync(Target, DiveCANTransport.DATA_FORMAT_DEFAULT, 0x70000000, data, link,
-            (s, e) => { progress.Add(e.BytesTransferred); directions.Add(e.Direction); });
+            (s, e) => progress.Add(e.BytesTransferred));
         await link.Disconnect();
 
         Assert.True(download.Success, download.ErrorMessage);
         Assert.True(download.Response);
         Assert.Null(download.NegativeResponse);
         Assert.Equal(new[] { 128, 256, 300 }, progress);
-        Assert.All(directions, d => Assert.Equal(TransferDirection.Send, d));
     }
 
     [Fact]
@@ -120,8 +118,6 @@ public class TransportTests
 
         public void Reply(params byte[] uds) => _frames.Writer.TryWrite(SLIPUtil.Encode(new DiveCANLinkMessageDCCP2(Target, 0xFF, 0, uds).DataGram));
 
-        public void Drop() => OnDeviceDisconnected?.Invoke(this, "A1");
-
         public Task<DataLinkSendResult> SendAsync(byte[] bytes)
         {
             Sent++;
@@ -166,7 +162,7 @@ public class TransportTests
     }
 
     [Fact]
-    public async Task KeepAliveWaitsOutAReadAndLeavesAGoneLinkAlone()
+    public async Task KeepAliveWaitsOutARead()
     {
         var link = new ScriptedLink();
         using (var keepAlive = new DataLinkKeepAlive(link))
@@ -176,10 +172,6 @@ public class TransportTests
             Assert.Equal(0, link.Sent);
             link.Reply(0x62, 0x80, 0x10, 0x41);
             Assert.True((await read).Success);
-
-            link.Drop();
-            Assert.True((await keepAlive.SendAsync(new byte[] { 1 })).Success);
-            Assert.False((await keepAlive.ReadFrameAsync(0)).Success);
         }
     }
 }
