@@ -241,12 +241,7 @@ namespace QUARAREL.Device.Communication.Connection
             IDiveCANLinkMessage dccMessage = dataLink.ParseMessage(decodeResult.Data);
             if (dccMessage == null || dccMessage.Data.Length == 0)
             {
-                return new DiveCANResponse<RequestDownloadResponse>
-                {
-                    Success = false,
-                    ErrorCode = RESPONSE_PARSE_FAIL,
-                    ErrorMessage = "[DiveCANTransport] Error: DiveCAN link message format incorrect."
-                };
+                return LinkMessageFormatIncorrect<RequestDownloadResponse>();
             }
             byte priorityAndServiceTag = dccMessage.Data[0];
             switch (priorityAndServiceTag)
@@ -580,12 +575,7 @@ namespace QUARAREL.Device.Communication.Connection
             IDiveCANLinkMessage dccMessage = dataLink.ParseMessage(decodeResult.Data);
             if (dccMessage == null || dccMessage.Data.Length == 0)
             {
-                return new DiveCANResponse<RequestTransferExitResponse>
-                {
-                    Success = false,
-                    ErrorCode = RESPONSE_PARSE_FAIL,
-                    ErrorMessage = "[DiveCANTransport] Error: DiveCAN link message format incorrect."
-                };
+                return LinkMessageFormatIncorrect<RequestTransferExitResponse>();
             }
             if (dccMessage.Data[0] == 0x77)// *w*  Request Transfer Exit Response
             {
@@ -633,12 +623,7 @@ namespace QUARAREL.Device.Communication.Connection
             IDiveCANLinkMessage dccMessage = dataLink.ParseMessage(decodeResult.Data);
             if (dccMessage == null || dccMessage.Data.Length == 0)
             {
-                return new DiveCANResponse<RequestUploadResponse>
-                {
-                    Success = false,
-                    ErrorCode = RESPONSE_PARSE_FAIL,
-                    ErrorMessage = "[DiveCANTransport] Error: DiveCAN link message format incorrect."
-                };
+                return LinkMessageFormatIncorrect<RequestUploadResponse>();
             }
             byte priorityAndServiceTag = dccMessage.Data[0];
             switch (priorityAndServiceTag)
@@ -780,12 +765,7 @@ namespace QUARAREL.Device.Communication.Connection
             IDiveCANLinkMessage dccMessage = dataLink.ParseMessage(decodeResult.Data);
             if (dccMessage == null || dccMessage.Data.Length == 0)
             {
-                return new DiveCANResponse<ReadDataByIdentifierResponse>
-                {
-                    Success = false,
-                    ErrorCode = RESPONSE_PARSE_FAIL,
-                    ErrorMessage = "[DiveCANTransport] Error: DiveCAN link message format incorrect."
-                };
+                return LinkMessageFormatIncorrect<ReadDataByIdentifierResponse>();
             }
 
             byte priorityAndServiceTag = dccMessage.Data[0];
@@ -848,12 +828,7 @@ namespace QUARAREL.Device.Communication.Connection
             IDiveCANLinkMessage dccMessage = dataLink.ParseMessage(decodeResult.Data);
             if (dccMessage == null || dccMessage.Data.Length == 0)
             {
-                return new DiveCANResponse<WriteDataByIdentifierResponse>
-                {
-                    Success = false,
-                    ErrorCode = RESPONSE_PARSE_FAIL,
-                    ErrorMessage = "[DiveCANTransport] Error: DiveCAN link message format incorrect."
-                };
+                return LinkMessageFormatIncorrect<WriteDataByIdentifierResponse>();
             }
             byte priorityAndServiceTag = dccMessage.Data[0];
 
@@ -895,6 +870,19 @@ namespace QUARAREL.Device.Communication.Connection
             }
         }
 
+
+        /// <summary>
+        /// The reply when ParseMessage gives no message, or one without a service byte.
+        /// </summary>
+        private static DiveCANResponse<T> LinkMessageFormatIncorrect<T>()
+        {
+            return new DiveCANResponse<T>
+            {
+                Success = false,
+                ErrorCode = RESPONSE_PARSE_FAIL,
+                ErrorMessage = "[DiveCANTransport] Error: DiveCAN link message format incorrect."
+            };
+        }
 
         private static async Task<DataLinkSendResult> SendDCLinkMessageAsync(int sourceAddress, int targetAddress, int messageType, byte[] dataGram, IDeviceDataLink dataLink)
         {
