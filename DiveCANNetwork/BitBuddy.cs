@@ -112,7 +112,7 @@ public class BitBuddy
         while(value > 0)
         {
             count++;
-            value >>= 1;;
+            value >>= 1;
 		}
 		return count;
 	}

@@ -80,7 +80,7 @@ namespace DiveCANNetwork.SLIP
                         // ignored.
                         if (index > 0)
                         {
-                            Array.Resize<byte>(ref returnVal, (int)index);
+                            Array.Resize<byte>(ref returnVal, index);
                             return returnVal;
                         }
                         break;

@@ -46,7 +46,7 @@ namespace DiveCANNetwork.UDS
                     dataGram[0] == SERVICE_MESSAGE_ID)
             {
                 byte requestServiceId = dataGram[1];
-                int responseCode = (dataGram[2]);
+                int responseCode = dataGram[2];
                 return new NegativeResponse(requestServiceId, responseCode);
             }
             else

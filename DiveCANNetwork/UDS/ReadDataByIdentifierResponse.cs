@@ -37,8 +37,8 @@ namespace DiveCANNetwork.UDS
                 byte[] returned = new byte[3 + _dataRecords.Length];
 
                 returned[0] = SERVICE_MESSAGE_ID;
-                returned[1] = (byte)aDataIdentifier[1];
-                returned[2] = (byte)aDataIdentifier[0];
+                returned[1] = aDataIdentifier[1];
+                returned[2] = aDataIdentifier[0];
                 Array.Copy(_dataRecords, 0, returned, 3, _dataRecords.Length);
                 return returned;
             }

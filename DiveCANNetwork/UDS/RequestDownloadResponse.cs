@@ -32,10 +32,10 @@ namespace DiveCANNetwork.UDS
                 // The low nibble stays zero. The array is freshly zeroed, so |= acts as a plain
                 // assignment.
                 returned[1] |= (byte)(byteLength << 4);
-                byte[] bAddress = BitConverter.GetBytes(MaxBlockLength);
-                Array.Reverse(bAddress);
+                byte[] maxBlockLengthData = BitConverter.GetBytes(MaxBlockLength);
+                Array.Reverse(maxBlockLengthData);
                 // 0x102 gives 74 20 01 02. A length of 0 gives only 74 00.
-                Array.Copy(bAddress, bAddress.Length - byteLength,returned,2,byteLength);
+                Array.Copy(maxBlockLengthData, maxBlockLengthData.Length - byteLength,returned,2,byteLength);
                 return returned;
             }
         }

@@ -32,9 +32,9 @@ namespace DiveCANNetwork.UDS
                 // The low nibble stays zero. The array is freshly zeroed, so |= acts as a plain
                 // assignment.
                 returned[1] |= (byte)(byteLength << 4);
-                byte[] bAddress = BitConverter.GetBytes(MaxBlockLength);
-                Array.Reverse(bAddress);
-                Array.Copy(bAddress, bAddress.Length - byteLength, returned, 2, byteLength);
+                byte[] maxBlockLengthData = BitConverter.GetBytes(MaxBlockLength);
+                Array.Reverse(maxBlockLengthData);
+                Array.Copy(maxBlockLengthData, maxBlockLengthData.Length - byteLength, returned, 2, byteLength);
                 return returned;
             }
         }

@@ -31,8 +31,8 @@ namespace DiveCANNetwork.UDS
                 byte[] returned = new byte[3];
 
                 returned[0] = SERVICE_MESSAGE_ID;
-                returned[1] = (byte)aDataIdentifier[1];
-                returned[2] = (byte)aDataIdentifier[0];
+                returned[1] = aDataIdentifier[1];
+                returned[2] = aDataIdentifier[0];
                 return returned;
             }
         }
