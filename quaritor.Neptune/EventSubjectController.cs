@@ -74,13 +74,13 @@ namespace quaritor.Neptune
         /// Requires the event's own subject type; a null type throws instead of reaching only
         /// catch-all listeners.
         /// </summary>
-        public void Invoke(T eevent)
+        public void Invoke(T iEvent)
         {
-            if (eevent.TypeSubject == null)
+            if (iEvent.TypeSubject == null)
             {
                 throw new Exception("EventSubjectController: TypeSubject is null");
             }
-            Invoke(eevent.TypeSubject, eevent);
+            Invoke(iEvent.TypeSubject, iEvent);
         }
 
         /// <summary>

@@ -12,8 +12,7 @@ namespace quaritor.Neptune
             {
                 if (obj is T)
                 {
-                    T objT = (T) obj;
-                    return objT;
+                    return (T) obj;
                 }
             }
             return default(T);
