@@ -57,8 +57,8 @@ public static class PipelineExample
 
         var events = new EventSubjectController<NeptunePipelineEvent>();
         events.AddOnEventListener<ItemsContext>(typeof(UppercaseBehaviour),
-            e => Console.WriteLine($"typed listener: {e.ProgessType} {e.CurrentProgress}/{e.TotalProgress}"));
-        events.AddOnEventListener(e => Console.WriteLine($"catch-all listener: {((Type)e.EventId).Name} {e.ProgessType}"));
+            e => Console.WriteLine($"typed listener: {e.ProgressType} {e.CurrentProgress}/{e.TotalProgress}"));
+        events.AddOnEventListener(e => Console.WriteLine($"catch-all listener: {((Type)e.EventId).Name} {e.ProgressType}"));
         var completed = NeptunePipelineEvent.Create<UppercaseBehaviour>(ProgressType.Completed, merged.Count, merged.Count, merged.Cast<object>().ToList());
         completed.TypeSubject = typeof(ItemsContext);
         events.Invoke(completed);

@@ -362,8 +362,7 @@ namespace quaritor.Neptune.Pipeline
 
         private static bool TryAddItemsToCollection(object baseValue, object batchValue)
         {
-            Type lhsType = (baseValue?.GetType() ?? batchValue?.GetType());
-            Type type = lhsType;
+            Type type = baseValue?.GetType() ?? batchValue?.GetType();
             
             if (type == null)
                 throw new InvalidOperationException("Cannot merge collections as the type are unknown. Both base and batch values are null.");

@@ -33,7 +33,7 @@ namespace quaritor.Neptune.Pipeline
             return executeMethod.Invoke(target, parameters);
         }
         
-        private static string DeclaringExcuteMethod(MethodInfo executeMethod)
+        private static string DeclaringExecuteMethod(MethodInfo executeMethod)
         {
             var declaringType = executeMethod.DeclaringType;
             var parts = new List<string>();

@@ -13,7 +13,7 @@ namespace quaritor.Neptune
     {
         public Type TypeSubject { readonly get; set; }
         public object EventId { readonly get; set; }
-        public ProgressType ProgessType;
+        public ProgressType ProgressType;
         public int CurrentProgress;
         public int TotalProgress;
         public int BatchIndex;
@@ -41,7 +41,7 @@ namespace quaritor.Neptune
         public static NeptunePipelineEvent Populate(NeptunePipelineEvent e, ProgressType type, object eventId, int currentProgress, int totalProgress,
             List<object> items = null)
         {
-            e.ProgessType = type;
+            e.ProgressType = type;
             e.EventId = eventId;
             e.CurrentProgress = currentProgress;
             e.TotalProgress = totalProgress;

@@ -210,7 +210,7 @@ namespace quaritor.Neptune.Pipeline
                 for(var i = 0; i < behaviours.Count; i++)
                 {
                     var behaviour = behaviours[i];
-                    pipeContext.CurrentBehaviourType = (behaviour.GetType());
+                    pipeContext.CurrentBehaviourType = behaviour.GetType();
                     Logger.Spam($"Pipeline.ProcessBehaviourWithAttribute {methodAttribute.Name} {i} {behaviour.GetType().Name}");
                     await ExecuteWithAttribute(methodAttribute, requiredMethodAttributes, pipeline, behaviour, pipeContext, context);
                     await ExecuteWithAttribute(typeof(BehaviourDoAttribute), requiredMethodAttributes, pipeline, behaviour, pipeContext, context);
