@@ -42,24 +42,24 @@ namespace quaritor.Neptune.Behaviours
             // a, b, b, c with b already known gives a fetch of a and c.
             var idsToGet = idsToWorkWith.Except(knownItemIds).ToList();
 
-            var x = await _store.GetAsync(context.SubjectType, idsToGet).ConfigureAwait(false);
+            var fetched = await _store.GetAsync(context.SubjectType, idsToGet).ConfigureAwait(false);
             // A null result or item list ends the step with no items added and no message
             // recorded.
-            if (x == null || x.Items == null) return;
+            if (fetched == null || fetched.Items == null) return;
 
-            context.Items.AddRange(x.Items);
+            context.Items.AddRange(fetched.Items);
 
-            pipeContext.AddMessage($"Store[{_store.GetType().Name}] FromStore[{x.Items.Count}] IdsToWorkWith[{idsToWorkWith?.Count ?? -1}] KnownItemsIds[{knownItemIds.Count}] IdsToGetFromStore[{idsToGet?.Count ?? -1}]");
+            pipeContext.AddMessage($"Store[{_store.GetType().Name}] FromStore[{fetched.Items.Count}] IdsToWorkWith[{idsToWorkWith?.Count ?? -1}] KnownItemsIds[{knownItemIds.Count}] IdsToGetFromStore[{idsToGet?.Count ?? -1}]");
         }
 
         [BehaviourDelete]
         public async Task DeleteAsync(CrudContext context, PipeContext pipeContext)
         {
-            var x = await _store.DeleteAsync(context.SubjectType, context.Ids).ConfigureAwait(false);
+            var deleteResult = await _store.DeleteAsync(context.SubjectType, context.Ids).ConfigureAwait(false);
 
             // A null result adds nothing to the items.
-            context.Items.AddRange(x?.Deleted ?? new System.Collections.Generic.List<object>());
-            pipeContext.AddMessage($"Deleted[{context.SubjectType.Name}] Result.Deleted[{x?.Deleted?.Count ?? 0}]");
+            context.Items.AddRange(deleteResult?.Deleted ?? new System.Collections.Generic.List<object>());
+            pipeContext.AddMessage($"Deleted[{context.SubjectType.Name}] Result.Deleted[{deleteResult?.Deleted?.Count ?? 0}]");
         }
     }
 }
