@@ -7,7 +7,7 @@ namespace quaritor.Neptune.Sync
     [AttributeUsage( AttributeTargets.Class)]
     public class SyncChildAttribute : Attribute
     {
-        public Type ParrentType { get; }
+        public Type ParentType { get; }
     }
 
     [AttributeUsage( AttributeTargets.Class )]

@@ -48,15 +48,15 @@ namespace quaritor.Neptune.Sync.Behaviours
 
     public static class SyncRemoteMissingItemsSupport
     {
-        public static async Task<List<string>> GetFilteredIds<T>(INeptuneStore _store, List<string> filterIds)
+        public static async Task<List<string>> GetFilteredIds<T>(INeptuneStore store, List<string> filterIds)
         {
-            return await GetFilteredIds(typeof(T), _store, filterIds);
+            return await GetFilteredIds(typeof(T), store, filterIds);
         }
         
-        public static async Task<List<string>> GetFilteredIds(Type subjectType, INeptuneStore _store, List<string> filterIds)
+        public static async Task<List<string>> GetFilteredIds(Type subjectType, INeptuneStore store, List<string> filterIds)
         {
             // Except also removes duplicate local ids.
-            var filterResults = (await _store.GetNIds(subjectType).ConfigureAwait(false)).Except(filterIds).ToList();
+            var filterResults = (await store.GetNIds(subjectType).ConfigureAwait(false)).Except(filterIds).ToList();
             if (!filterResults.Any())
             {
                 return new List<string>();

@@ -40,8 +40,7 @@ namespace quaritor.Neptune.Sync.Behaviours
             // with TerminateOnMessageError stop on it.
             if (deletedSinceQueryResponse.ErrorCode != 0)
             {
-                var err = deletedSinceQueryResponse.ErrorMessage;
-                pipeContext.AddError(deletedSinceQueryResponse.ErrorCode, err);
+                pipeContext.AddError(deletedSinceQueryResponse.ErrorCode, deletedSinceQueryResponse.ErrorMessage);
             }
         }
         
@@ -51,8 +50,7 @@ namespace quaritor.Neptune.Sync.Behaviours
             pipeContext.AddMessage($"Found {syncOpData.RemoteChangedIds.Count} online since[{syncOpData.SinceTimeStamp}] - [{string.Join(", ", syncOpData.RemoteChangedIds)}]");
             if (queryResults.ErrorCode != 0)
             {
-                var err = queryResults.ErrorMessage;
-                pipeContext.AddError(queryResults.ErrorCode, err);
+                pipeContext.AddError(queryResults.ErrorCode, queryResults.ErrorMessage);
             }
 
             return queryResults;

@@ -86,28 +86,28 @@ namespace quaritor.Neptune.Sync.Controller
             LastProgressIndex = -1;
             // One timestamp is shared by every stage so all of them describe the same sync point.
             var syncTimeNowUnix = (uint) DateTimeOffset.Now.ToUnixTimeSeconds();
-            var sc = new SyncResult {ClassType = typeof(T), SyncedAt = syncTimeNowUnix};
+            var syncResult = new SyncResult {ClassType = typeof(T), SyncedAt = syncTimeNowUnix};
 
             // Step 0 of 4 is raised directly, bypassing the forwarder and its monotonic filter.
             OnEvents?.Invoke(NeptunePipelineEvent.Create<BehaviourGetAttribute>(ProgressType.FromClient, 0, 4, new List<object>()));
-            await ExecuteGetSync<T>(sc, serviceCredentials, syncTimeNowUnix, since);
+            await ExecuteGetSync<T>(syncResult, serviceCredentials, syncTimeNowUnix, since);
             // Runs after Get and before Commit so that deltas created for items the server lacks
             // are pushed by the commit stage in this same run.
-            await ExecuteRemoteMissingSync<T>(sc, serviceCredentials, syncTimeNowUnix);
-            await ExecuteCommitSync<T>(sc, serviceCredentials, syncTimeNowUnix, since);
-            await ExecuteDeleteSync<T>(sc, serviceCredentials, syncTimeNowUnix, since);
+            await ExecuteRemoteMissingSync<T>(syncResult, serviceCredentials, syncTimeNowUnix);
+            await ExecuteCommitSync<T>(syncResult, serviceCredentials, syncTimeNowUnix, since);
+            await ExecuteDeleteSync<T>(syncResult, serviceCredentials, syncTimeNowUnix, since);
 
             OnEvents?.Invoke(NeptunePipelineEvent.Create<BehaviourDeleteAttribute>(ProgressType.Completed, 4, 4, new List<object>()));
            
             // Ids can be added by several stages, for example a deleted id is also counted as
             // updated, so duplicates are removed before reporting.
-            sc.UpdatedIds = sc.UpdatedIds.Distinct().ToList();
-            sc.DeletedIds = sc.DeletedIds.Distinct().ToList();
-            sc.PushedIds = sc.PushedIds.Distinct().ToList();
+            syncResult.UpdatedIds = syncResult.UpdatedIds.Distinct().ToList();
+            syncResult.DeletedIds = syncResult.DeletedIds.Distinct().ToList();
+            syncResult.PushedIds = syncResult.PushedIds.Distinct().ToList();
 
-            OnSyncResult?.Invoke(sc);
+            OnSyncResult?.Invoke(syncResult);
             
-            return sc;
+            return syncResult;
         }
 
         private async Task ExecuteGetSync<T>(SyncResult syncResults, AccessCredentials serviceCredentials, uint syncTimeNowUnix, uint since)

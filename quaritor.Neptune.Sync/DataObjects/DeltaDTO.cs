@@ -25,9 +25,7 @@ namespace quaritor.Neptune.Sync.DataObjects
         /// </summary>
         public static DeltaDTO FromStoreDelta(IStoreDelta delta)
         {
-            var pass1 = JsonConvert.SerializeObject(delta);
-
-            return JsonConvert.DeserializeObject<DeltaDTO>(pass1);
+            return JsonConvert.DeserializeObject<DeltaDTO>(JsonConvert.SerializeObject(delta));
         }
     }
 }

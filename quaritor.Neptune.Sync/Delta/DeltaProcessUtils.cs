@@ -94,8 +94,8 @@ namespace quaritor.Neptune.Sync.Delta
                 // in both timestamps and updates.
                 if (originalItems.FirstOrDefault(x => NeptuneId.Value(x) == NeptuneId.Value(nObject)) == null)
                 {
-                    delta.UnixTimeStamps["_deleted_at"] = -1;
-                    delta.Updates["_deleted_at"] = -1L;
+                    delta.UnixTimeStamps[SyncDTOFields.DELETED_AT] = -1;
+                    delta.Updates[SyncDTOFields.DELETED_AT] = -1L;
                 }
 
                 foreach (var update in updates)

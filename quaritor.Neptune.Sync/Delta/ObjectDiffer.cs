@@ -108,9 +108,9 @@ namespace quaritor.Neptune.Sync.Delta
                     var leftValue = left != null ? prop.GetValue(left) : null;
                     var rightValue = right != null ? prop.GetValue(right) : null;
 
-                    var n = GetPropertyName(prop);
+                    var propertyName = GetPropertyName(prop);
 
-                    CompareObjects(leftValue, rightValue, currentPath + "." + n, differences, visited, activateComplexType);
+                    CompareObjects(leftValue, rightValue, currentPath + "." + propertyName, differences, visited, activateComplexType);
                 }
             }
         }
@@ -118,15 +118,14 @@ namespace quaritor.Neptune.Sync.Delta
         public static string GetPropertyName(PropertyInfo prop)
         {
 
-            var nProperty = prop.GetCustomAttribute<JsonPropertyAttribute>(true);
-            var sProperty = prop.GetCustomAttribute<SyncPropertyAttribute>(true);
+            var jsonProperty = prop.GetCustomAttribute<JsonPropertyAttribute>(true);
+            var syncProperty = prop.GetCustomAttribute<SyncPropertyAttribute>(true);
 
-            var aName = sProperty?.Name;
-            var jName = nProperty?.PropertyName;
+            var syncName = syncProperty?.Name;
+            var jsonName = jsonProperty?.PropertyName;
 
             // The SyncProperty name wins over the JSON name, which wins over the CLR name.
-            var returnName = aName ?? jName ?? prop.Name;
-            return returnName;
+            return syncName ?? jsonName ?? prop.Name;
         }
 
         static bool IsSimpleType(Type type)

@@ -190,9 +190,8 @@ namespace quaritor.Neptune.Sync.Remote
                 using (var response = (HttpWebResponse)await request.GetResponseAsync())
                 using (var reader = new StreamReader(response.GetResponseStream()))
                 {
-                    var resText = await reader.ReadToEndAsync();
-                    Logger.Debug($"Response Body: {resText}");
-                    rString = resText;
+                    rString = await reader.ReadToEndAsync();
+                    Logger.Debug($"Response Body: {rString}");
                 }
             }
             catch (WebException e)

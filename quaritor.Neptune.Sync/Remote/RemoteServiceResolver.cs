@@ -82,13 +82,13 @@ namespace quaritor.Neptune.Sync.Remote
                 {
                     // The payload is parsed again as a plain Response to keep the raw Datas
                     // objects.
-                    var costResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<Response>(invokeResponse.JsonPayload);
-                    responses.Add(costResponse);
-                    onProgressCallback?.Invoke(costResponse, count, itemids.Count, null);
+                    var parsedResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<Response>(invokeResponse.JsonPayload);
+                    responses.Add(parsedResponse);
+                    onProgressCallback?.Invoke(parsedResponse, count, itemids.Count, null);
                 }
-                catch (Exception vce)
+                catch (Exception e)
                 {
-                    responses.Add(new Response { Code = 790531, Message = "GETLOGDATA_PARSE_ERROR[" + vce.Message + "]" });
+                    responses.Add(new Response { Code = 790531, Message = "GETLOGDATA_PARSE_ERROR[" + e.Message + "]" });
                 }
                 // Reached on success or on a parse failure; either way the whole batch counts as
                 // done.

@@ -25,9 +25,9 @@ namespace quaritor.Neptune.Sync.Remote
             if (localChangedIds != null && localChangedIds.Count > 0)
             {
                 // Added after the live-record filter, which stays.
-                var newac = new { Op = "NIN", Args = new object[] { tableMapInfo.SortKey, localChangedIds } };
+                var excludeLocalChanges = new { Op = "NIN", Args = new object[] { tableMapInfo.SortKey, localChangedIds } };
                 Array.Resize(ref conditions, conditions.Length + 1);
-                conditions[conditions.Length-1] = newac;
+                conditions[conditions.Length-1] = excludeLocalChanges;
             }
             
             // *** make the secure dynamo db request ***
@@ -43,7 +43,7 @@ namespace quaritor.Neptune.Sync.Remote
                 });
             Logger.Debug($"QueryRemoteTableChangesSince: Need to do error handling");
             // Errors are only logged per page; the caller must check ErrorCode.
-            return (QueryResponse<T>)queryResponse;
+            return queryResponse;
         }
 
         /// <summary>
