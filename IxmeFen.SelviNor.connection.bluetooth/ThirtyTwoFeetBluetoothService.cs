@@ -9,7 +9,7 @@ namespace IxmeFen.SelviNor.connection.bluetooth
 
         public ThirtyTwoFeetBluetoothService(InTheHand.Net.Sockets.BluetoothClient client)
         {
-            this._client = client;
+            _client = client;
         }
 
         public bool Connected()
