@@ -137,7 +137,7 @@ namespace QUARAREL.Device.Communication.Connection
                 // cost grows with the square of the image size. Take returns fewer bytes for the
                 // last block.
                 byte[] blockToSend = dataBytes.Skip(totalBytesSent).Take((int)maxBlockLength).ToArray();
-                TransferDataMessage transferData = new TransferDataMessage(transferBlockCounter, (byte[])blockToSend);
+                TransferDataMessage transferData = new TransferDataMessage(transferBlockCounter, blockToSend);
                 DataLinkSendResult transferResponse = await SendDCLinkMessageAsync(255, targetAddress, 0, transferData.DataGram, dataLink);
 
                 if (!transferResponse.Success)
@@ -212,7 +212,7 @@ namespace QUARAREL.Device.Communication.Connection
             Logger.Debug($"{DateTime.Now:HH:mm:ss.fff} Download to DC took {DateTime.Now - startDT} and sent {totalBytesSent} bytes. Expected to send {dataBytes.Length}");
 
 
-            return new DiveCANResponse<bool>{ Success = true, Response = true, }; ;
+            return new DiveCANResponse<bool>{ Success = true, Response = true, };
         }
 
 
@@ -246,7 +246,7 @@ namespace QUARAREL.Device.Communication.Connection
             byte priorityAndServiceTag = dccMessage.Data[0];
             switch (priorityAndServiceTag)
             {
-                case 0x74: // *t*  Request Download Response message
+                case ServiceMessage.RequestDownloadResponse: // *t*  Request Download Response message
 
                     RequestDownloadResponse requestDownloadResponse = RequestDownloadResponse.Parse(dccMessage.Data);
                     // A 0x74 frame that will not parse is reported with
@@ -263,7 +263,7 @@ namespace QUARAREL.Device.Communication.Connection
                     }
                     return new DiveCANResponse<RequestDownloadResponse> { Success = true, Response = requestDownloadResponse };
 
-                case 0x7F:  // * Negative Response message
+                case ServiceMessage.NegativeResponse:  // * Negative Response message
                     NegativeResponse negResponse = NegativeResponse.Parse(dccMessage.Data);
                     if (negResponse == null)
                     {
@@ -304,7 +304,7 @@ namespace QUARAREL.Device.Communication.Connection
         {
             var start = DateTime.Now;
             /* ****** Request Upload ******* */
-            DiveCANNetwork.UDS.RequestUploadMessage message = new DiveCANNetwork.UDS.RequestUploadMessage(dataFormat, memAddress, (uint)memSize);
+            DiveCANNetwork.UDS.RequestUploadMessage message = new DiveCANNetwork.UDS.RequestUploadMessage(dataFormat, memAddress, memSize);
             DataLinkSendResult sendResult = await SendDCLinkMessageAsync(255, targetAddress, 0, message.DataGram, dataLink);
             if (!sendResult.Success)
             {
@@ -444,7 +444,7 @@ namespace QUARAREL.Device.Communication.Connection
         {
 			var start = DateTime.Now;
 			/* ****** Request Upload ******* */
-			DiveCANNetwork.UDS.RequestUploadMessage message = new DiveCANNetwork.UDS.RequestUploadMessage(dataFormat, memAddress, (uint)memSize);
+			DiveCANNetwork.UDS.RequestUploadMessage message = new DiveCANNetwork.UDS.RequestUploadMessage(dataFormat, memAddress, memSize);
 		    DataLinkSendResult sendResult = await SendDCLinkMessageAsync(255, targetAddress, 0, message.DataGram, dataLink);
             if (!sendResult.Success)
             {
@@ -577,7 +577,7 @@ namespace QUARAREL.Device.Communication.Connection
             {
                 return LinkMessageFormatIncorrect<RequestTransferExitResponse>();
             }
-            if (dccMessage.Data[0] == 0x77)// *w*  Request Transfer Exit Response
+            if (dccMessage.Data[0] == ServiceMessage.RequestTransferExitResponse)// *w*  Request Transfer Exit Response
             {
                 RequestTransferExitResponse requestTransferExitResponse = RequestTransferExitResponse.Parse(dccMessage.Data);
                 if (requestTransferExitResponse == null)
@@ -628,7 +628,7 @@ namespace QUARAREL.Device.Communication.Connection
             byte priorityAndServiceTag = dccMessage.Data[0];
             switch (priorityAndServiceTag)
             {
-                case 0x75: // *u*  Request Upload Response
+                case ServiceMessage.RequestUploadResponse: // *u*  Request Upload Response
                     RequestUploadResponse requestUploadResponse = RequestUploadResponse.Parse(dccMessage.Data);
                     if (requestUploadResponse == null)
                     {
@@ -641,7 +641,7 @@ namespace QUARAREL.Device.Communication.Connection
                     }
                     return new DiveCANResponse<RequestUploadResponse> { Success = true, Response = requestUploadResponse };
 
-                case 0x7F:  // * Negative Response message
+                case ServiceMessage.NegativeResponse:  // * Negative Response message
                     NegativeResponse negResponse = NegativeResponse.Parse(dccMessage.Data);
 
                     if (negResponse == null)
@@ -702,7 +702,7 @@ namespace QUARAREL.Device.Communication.Connection
             byte priorityAndServiceTag = dcMessage.Data[0];
             switch (priorityAndServiceTag)
             {
-                case 0x76: // *v*  Transfer Data Response message
+                case ServiceMessage.TransferDataResponse: // *v*  Transfer Data Response message
                     TransferDataResponse transferDataResponse = TransferDataResponse.Parse(dcMessage.Data);
                     if (transferDataResponse == null)
                     {
@@ -717,7 +717,7 @@ namespace QUARAREL.Device.Communication.Connection
                     }
                     return new DiveCANResponse<TransferDataResponse> { Success = true, Response = transferDataResponse };
 
-                case 0x7F:  // * Negative Response message
+                case ServiceMessage.NegativeResponse:  // * Negative Response message
                     NegativeResponse negResponse = NegativeResponse.Parse(dcMessage.Data);
 
                     if (negResponse == null)
@@ -772,7 +772,7 @@ namespace QUARAREL.Device.Communication.Connection
 
             switch (priorityAndServiceTag)
             {
-                case 0x62: // *b*  Read Data By Identifier Response message
+                case ServiceMessage.ReadDataByIdentifierResponse: // *b*  Read Data By Identifier Response message
                     ReadDataByIdentifierResponse readDataByIdentityResponse = ReadDataByIdentifierResponse.Parse(dccMessage.Data);
                     if (readDataByIdentityResponse == null)
                     {
@@ -785,7 +785,7 @@ namespace QUARAREL.Device.Communication.Connection
                     }
                     return new DiveCANResponse<ReadDataByIdentifierResponse> { Success = true, Response = readDataByIdentityResponse };
 
-                case 0x7F:  // * Negative Response message
+                case ServiceMessage.NegativeResponse:  // * Negative Response message
                     NegativeResponse negResponse = NegativeResponse.Parse(dccMessage.Data);
 
                     if (negResponse == null)
@@ -834,7 +834,7 @@ namespace QUARAREL.Device.Communication.Connection
 
             switch (priorityAndServiceTag)
             {
-                case 0x6E: // *n*  Write Data By Identifier Response message
+                case ServiceMessage.WriteDataByIdentifierResponse: // *n*  Write Data By Identifier Response message
                     WriteDataByIdentifierResponse readDataByIdentityResponse = WriteDataByIdentifierResponse.Parse(dccMessage.Data);
                     if (readDataByIdentityResponse == null)
                     {
@@ -847,7 +847,7 @@ namespace QUARAREL.Device.Communication.Connection
                     }
                     return new DiveCANResponse<WriteDataByIdentifierResponse> { Success = true, Response = readDataByIdentityResponse };
 
-                case 0x7F:  // * Negative Response message
+                case ServiceMessage.NegativeResponse:  // * Negative Response message
                     NegativeResponse negResponse = NegativeResponse.Parse(dccMessage.Data);
                     if (negResponse == null)
                     {
@@ -907,9 +907,9 @@ namespace QUARAREL.Device.Communication.Connection
             // value, use DCCP1 with its length bytes rewritten.
             switch (protocol)
             {
-                case 1:
+                case CANConstants.PROTOCOL_DCCP1:
                     return SLIPUtil.Encode(datagramHack(new DiveCANLinkMessageDCCP1(sourceAddress, targetAddress, messageType, dataGram)));
-                case 2:
+                case CANConstants.PROTOCOL_DCCP2:
                     return SLIPUtil.Encode(new DiveCANLinkMessageDCCP2(sourceAddress, targetAddress, messageType, dataGram).DataGram);
                 default:
                     return SLIPUtil.Encode(datagramHack(new DiveCANLinkMessageDCCP1(sourceAddress, targetAddress, messageType, dataGram)));

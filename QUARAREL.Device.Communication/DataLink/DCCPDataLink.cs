@@ -152,8 +152,7 @@ namespace QUARAREL.Device.Communication.DataLink
         {
             _profile.Channel.DataReceived -= OnDataReceived;
 
-            var result = await _profile.Channel.DisconnectAsync();
-            return result;
+            return await _profile.Channel.DisconnectAsync();
         }
 
         public IDiveCANLinkMessage ParseMessage(byte[] bytes)
@@ -186,7 +185,7 @@ namespace QUARAREL.Device.Communication.DataLink
             IChunker chunker,
             IDataLinkMessageParser messageParser,
             int connectionProtocol,
-            int connectionKind = 2
+            int connectionKind = (int)ConnectionKindEnum.Ble
         )
         {
             Channel = channel;

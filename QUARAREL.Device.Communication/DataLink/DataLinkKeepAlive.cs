@@ -93,8 +93,7 @@ namespace QUARAREL.Device.Communication.DataLink
             PauseTimer();
             // The first send whose third byte is 0x0B sets the firmware flag, and the flag is
             // never cleared.
-            if (_sendingFirmware || !IsSendDataBytes(bytes)) { }
-            else
+            if (!_sendingFirmware && IsSendDataBytes(bytes))
             {
                 _sendingFirmware = true;
             }

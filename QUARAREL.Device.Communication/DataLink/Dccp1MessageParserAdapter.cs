@@ -9,8 +9,7 @@ namespace QUARAREL.Device.Communication.DataLink
     {
         public IDiveCANLinkMessage ParseMessage(byte[] bytes)
         {
-            var message = DiveCANLinkMessageDCCP1.Parse(bytes); 
-            return message;
+            return DiveCANLinkMessageDCCP1.Parse(bytes);
         }
     }
 }

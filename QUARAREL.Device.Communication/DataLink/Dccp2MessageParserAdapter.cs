@@ -9,9 +9,7 @@ namespace QUARAREL.Device.Communication.DataLink
     {
         public IDiveCANLinkMessage ParseMessage(byte[] bytes)
         {
-            var message = DiveCANLinkMessageDCCP2.Parse(bytes);
-
-            return message;
+            return DiveCANLinkMessageDCCP2.Parse(bytes);
         }
     }
 }

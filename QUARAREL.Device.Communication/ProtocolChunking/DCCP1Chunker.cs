@@ -8,7 +8,7 @@ namespace QUARAREL.Device.Communication.ProtocolChunking
     /// </summary>
     public class DCCP1Chunker : IChunker
     {
-        public int HeaderOffsetBytes => 2;
+        public int HeaderOffsetBytes => DiveCanDccp1Chunker.HeaderLengthBytes;
         public List<byte[]> ChunkData(byte[] data, int mtuSize)
         {
             return DiveCanDccp1Chunker.ChunkData(data, mtuSize);

@@ -8,7 +8,7 @@ namespace QUARAREL.Device.Communication.ProtocolChunking
     /// </summary>
     public class DCCP2Chunker : IChunker
     {
-        public int HeaderOffsetBytes => 3;
+        public int HeaderOffsetBytes => DiveCanDccp2Chunker.BluetoothTransportHeaderBytes;
         public List<byte[]> ChunkData(byte[] data, int mtuSize)
         {
             return DiveCanDccp2Chunker.ChunkData(data, mtuSize);

@@ -32,8 +32,7 @@ namespace QUARAREL.Device.Communication.ProtocolChunking
             {
                 // Float division followed by Ceiling rounds up, so any remainder gets its own
                 // frame.
-                float ttl = (float)data.Length / (mtuBytes - HEADER_FRAMES_LENGTH);
-                totalFrames = (int)Math.Ceiling(ttl);
+                totalFrames = (int)Math.Ceiling((float)data.Length / (mtuBytes - HEADER_FRAMES_LENGTH));
             }
             for (int chunkIndex = 0; chunkIndex < totalFrames; chunkIndex++)
             {

@@ -49,26 +49,26 @@ namespace QUARAREL.Device.Communication.ProtocolChunking
             }
             byte totalBlockLength = data[0];
             byte blockIndex = data[1];
-            byte[] dataWithHeaderStripped = new byte[data.Length - 2];
+            byte[] dataWithHeaderStripped = new byte[data.Length - HEADER_LENGTH_INDEX];
 
-            Array.Copy(data, 2, dataWithHeaderStripped, 0, data.Length - 2);
+            Array.Copy(data, HEADER_LENGTH_INDEX, dataWithHeaderStripped, 0, data.Length - HEADER_LENGTH_INDEX);
 
             // A total count of zero marks a standalone frame: earlier bytes are discarded and this
             // payload alone becomes the message.
             if(totalBlockLength == 0)
             {
                 _buffer = new List<byte>();
-                foreach(byte bytei in dataWithHeaderStripped)
+                foreach(byte dataByte in dataWithHeaderStripped)
                 {
-                    _buffer.Add(bytei);
+                    _buffer.Add(dataByte);
                 }
                 Complete = true;
             }
             else if(_buffer != null)
             {
-                foreach(byte bytei in dataWithHeaderStripped)
+                foreach(byte dataByte in dataWithHeaderStripped)
                 {
-                    _buffer.Add(bytei);
+                    _buffer.Add(dataByte);
                 }
             }
 

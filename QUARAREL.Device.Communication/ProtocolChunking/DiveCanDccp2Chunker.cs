@@ -18,20 +18,19 @@ namespace QUARAREL.Device.Communication.ProtocolChunking
             {
                 return protocolAppChunks;
             }
-            byte[] remainingAppData = data;
             int pos = 0;
-            int app_additionalBytesOffsetPerChunk = mtuSize - BluetoothTransportHeaderBytes;
-            while (pos < remainingAppData.Length)
+            int bytesPerChunk = mtuSize - BluetoothTransportHeaderBytes;
+            while (pos < data.Length)
             {
                 // The last piece takes whatever remains, so only it can be shorter than the
                 // maximum.
-                int chunkSize = remainingAppData.Length - pos;
-                if (chunkSize > app_additionalBytesOffsetPerChunk)
+                int chunkSize = data.Length - pos;
+                if (chunkSize > bytesPerChunk)
                 {
-                    chunkSize = app_additionalBytesOffsetPerChunk;
+                    chunkSize = bytesPerChunk;
                 }
                 byte[] chunkData = new byte[chunkSize];
-                Array.Copy(remainingAppData, pos, chunkData, 0, chunkSize);
+                Array.Copy(data, pos, chunkData, 0, chunkSize);
                 pos += chunkSize;
                 protocolAppChunks.Add(chunkData);
             }
