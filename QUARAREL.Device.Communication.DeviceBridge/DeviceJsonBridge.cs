@@ -242,8 +242,7 @@ public class DeviceJsonBridge
             return;
         }
 
-        var sendResult = await _connectedDeviceLinks[key].SendAsync(sendBlockCommand.Data);
-        _emitter.Emit(sendBlockCommand.ReceiptNumber, sendResult);
+        _emitter.Emit(sendBlockCommand.ReceiptNumber, await _connectedDeviceLinks[key].SendAsync(sendBlockCommand.Data));
     }
 
     private async Task ReadBlockAsync(ReadBlockCommand? readBlockCommand)
