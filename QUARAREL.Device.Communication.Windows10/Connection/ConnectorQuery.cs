@@ -26,7 +26,7 @@ namespace QUARAREL.Device.Communication.Windows10.Connection
                 return ConnectorUtilities.CreateQueryFailure(1, $"Could not parse address [{addressString}]");
             }
 
-            if (connectionType == 1)
+            if (connectionType == ConnectorInformation.CONNECTION_KIND_BT_CLASSIC)
             {
                 return await QueryBTClassicProtocol(address);
             }
@@ -55,7 +55,7 @@ namespace QUARAREL.Device.Communication.Windows10.Connection
                 return queryFailureFromGatt;
             }
 
-            var dccp1_spp_v2_1_storm_uuid = Guid.Parse("9313B260-84D8-45D1-8CCB-BBB3B185AA28");
+            var pchmpServiceUuid = Guid.Parse(DEVICE_UUIDS.SERVICE_PCHMP_UP);
 
             // An LE device with none of the known services still succeeds, with an empty protocol
             // list.
@@ -68,14 +68,14 @@ namespace QUARAREL.Device.Communication.Windows10.Connection
                 service.Dispose();
             }
 
-            if (Resources.GetProtocolServiceUuids("dccp2").Any(serviceUuid => serviceUuids.Contains(serviceUuid)))
+            if (Resources.GetProtocolServiceUuids(Resources.ProtocolDccp2).Any(serviceUuid => serviceUuids.Contains(serviceUuid)))
             {
                 result.ConnectionProtocols.Add(2);
             }
 
             // Both the dccp2 and dccp2_storm service families map to protocol 2, so the check
             // keeps 2 from being listed twice.
-            if (Resources.GetProtocolServiceUuids("dccp2_storm").Any(serviceUuid => serviceUuids.Contains(serviceUuid)))
+            if (Resources.GetProtocolServiceUuids(Resources.ProtocolDccp2Storm).Any(serviceUuid => serviceUuids.Contains(serviceUuid)))
             {
                 if (!result.ConnectionProtocols.Contains(2))
                 {
@@ -84,14 +84,14 @@ namespace QUARAREL.Device.Communication.Windows10.Connection
             }
 
             // The list order is 2, then 3, then 1, following the order of these checks.
-            if (serviceUuids.Contains(dccp1_spp_v2_1_storm_uuid))
+            if (serviceUuids.Contains(pchmpServiceUuid))
             {
                 result.ConnectionProtocols.Add(3);
             }
 
-            if (Resources.GetProtocolServiceUuids("dccp1").Any(serviceUuid => serviceUuids.Contains(serviceUuid)))
+            if (Resources.GetProtocolServiceUuids(Resources.ProtocolDccp1).Any(serviceUuid => serviceUuids.Contains(serviceUuid)))
             {
-                result.ConnectionProtocols.Add(1);
+                result.ConnectionProtocols.Add(ConnectionProtocol.Dccp1);
             }
 
             return result;

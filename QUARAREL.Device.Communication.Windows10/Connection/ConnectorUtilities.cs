@@ -119,7 +119,7 @@ namespace QUARAREL.Device.Communication.Windows10.Connection
         internal static bool TryFindService(IReadOnlyList<GattDeviceService> services, Guid serviceUuid, out GattDeviceService gattService)
         {
             // The first match wins if a service UUID appears more than once.
-            gattService = services.FirstOrDefault(deviceService => { return deviceService.Uuid == serviceUuid; });
+            gattService = services.FirstOrDefault(deviceService => deviceService.Uuid == serviceUuid);
             return gattService != null;
         }
 
@@ -152,7 +152,7 @@ namespace QUARAREL.Device.Communication.Windows10.Connection
         /// </summary>
         internal static async Task<ConnectDeviceResult> TryConfigureNotificationsAsync(GattCharacteristic characteristic)
         {
-            GattCommunicationStatus status = GattCommunicationStatus.Success;
+            GattCommunicationStatus status;
 
             try
             {
@@ -182,8 +182,7 @@ namespace QUARAREL.Device.Communication.Windows10.Connection
                 return characteristicResult;
             }
 
-            characteristicResult = await gattDeviceService?.GetCharacteristicsAsync();
-            return characteristicResult;
+            return await gattDeviceService?.GetCharacteristicsAsync();
         }
     }
 }

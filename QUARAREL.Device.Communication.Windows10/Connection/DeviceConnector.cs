@@ -127,7 +127,7 @@ public class DeviceConnector : IDeviceConnector
 
         var discoveredServices = gattServicesResult.Services;
 
-        var dccp2ServiceId = Guid.Parse("9313B260-84D8-45D1-8CCB-BBB3B185AA28");
+        var pchmpServiceId = Guid.Parse(DEVICE_UUIDS.SERVICE_PCHMP_UP);
         // The probe order sets the protocol priority: Dccp2, then Dccp2 with pairing, then the
         // PCHMP service, then Dccp1. A device that offers several of these gets the first match.
         if (ConnectorUtilities.TryFindProtocolService(discoveredServices, Resources.ProtocolDccp2, out var dccp2Uuid, out var dccp2Service))
@@ -148,7 +148,7 @@ public class DeviceConnector : IDeviceConnector
 
         // Here only the service's presence matters. ConnectToPchmpService looks up the same UUID
         // again in the full service list, so the value found here is not used.
-        if (ConnectorUtilities.TryFindService(discoveredServices, dccp2ServiceId, out var someService))
+        if (ConnectorUtilities.TryFindService(discoveredServices, pchmpServiceId, out _))
         {
             return await ConnectToPchmpService(
                             bluetoothLeDevice,
@@ -173,10 +173,10 @@ public class DeviceConnector : IDeviceConnector
     /// Service UUIDs that mark a supported device. They are stored in lowercase to match the
     /// lowercase comparison in TryGetGattServices.
     /// </summary>
-    private static readonly List<string> _servicesIds = new List<string>{ "1AA44039-1667-4B29-87CC-DFECAAF31D97".ToLower(),
-        "259B6906-9943-4309-835B-E38D0A96D82D".ToLower(),
-        "9313B260-84D8-45D1-8CCB-BBB3B185AA28".ToLower(),
-        "FE25C237-0ECE-443C-B0AA-E02033E7029D".ToLower(),
+    private static readonly List<string> _servicesIds = new List<string>{ DEVICE_UUIDS.QUARAREL_DCCP_2_SERVICE.ToLower(),
+        DEVICE_UUIDS.QUARAREL_DCCP_2_STORM_SERVICE.ToLower(),
+        DEVICE_UUIDS.SERVICE_PCHMP_UP.ToLower(),
+        DEVICE_UUIDS.QUARAREL_DCCP_1_SERVICE.ToLower(),
     };
 
     /// <summary>
@@ -290,7 +290,7 @@ public class DeviceConnector : IDeviceConnector
         }
 
         // Success!
-        return ConnectorUtilities.CreateConnectSuccess(new BtleDccp1DataLink(bluetoothLeDevice, 1, characteristic));
+        return ConnectorUtilities.CreateConnectSuccess(new BtleDccp1DataLink(bluetoothLeDevice, ConnectionProtocol.Dccp1, characteristic));
     }
 
     private async Task<ConnectDeviceResult> ConnectToDccp2Service(BluetoothLEDevice bluetoothLeDevice, GattDeviceService gattDeviceService, Guid serviceUuid)
@@ -303,23 +303,22 @@ public class DeviceConnector : IDeviceConnector
                 $"Read Characteristic not found");
         }
 
-        GattCharacteristicsResult get;
         GattCharacteristic writeCharacteristic;
         GattCharacteristic readCharacteristic;
-        get = await ConnectorUtilities.GetCharacteristicsResult(gattDeviceService);
+        var characteristicsResult = await ConnectorUtilities.GetCharacteristicsResult(gattDeviceService);
 
-        if (get == null || get.Status != GattCommunicationStatus.Success)
+        if (characteristicsResult == null || characteristicsResult.Status != GattCommunicationStatus.Success)
         {
             return ConnectorUtilities.CreateConnectFailure(ConnectorInformation.ERROR_CODE_CONNECT_CHARACTERISTIC,
-                $"FAIL_GET_CHARACTERISTICS | {get?.Status}");
+                $"FAIL_GET_CHARACTERISTICS | {characteristicsResult?.Status}");
         }
-        writeCharacteristic = get.Characteristics.FirstOrDefault(c => c.Uuid == writeGuid);
+        writeCharacteristic = characteristicsResult.Characteristics.FirstOrDefault(c => c.Uuid == writeGuid);
         if (writeCharacteristic == null)
         {
             return ConnectorUtilities.CreateConnectFailure(ConnectorInformation.ERROR_CODE_CONNECT_CHARACTERISTIC,
                 $"Write Characteristic not found");
         }
-        readCharacteristic = get.Characteristics.FirstOrDefault(c => c.Uuid == readGuid);
+        readCharacteristic = characteristicsResult.Characteristics.FirstOrDefault(c => c.Uuid == readGuid);
         if (readCharacteristic == null)
         {
             return ConnectorUtilities.CreateConnectFailure(ConnectorInformation.ERROR_CODE_CONNECT_CHARACTERISTIC,
@@ -362,7 +361,7 @@ public class DeviceConnector : IDeviceConnector
 
     private async Task<ConnectDeviceResult> ConnectToPchmpService(BluetoothLEDevice bluetoothLeDevice, IReadOnlyList<GattDeviceService> services, Func<PinCommand, string> getPinFunc)
     {
-        var tordefenServiceId = Guid.Parse("9313B260-84D8-45D1-8CCB-BBB3B185AA28");
+        var tordefenServiceId = Guid.Parse(DEVICE_UUIDS.SERVICE_PCHMP_UP);
         if (!ConnectorUtilities.TryFindService(services, tordefenServiceId, out var gattService))
         {
             return ConnectorUtilities.CreateConnectFailure(ConnectorInformation.ERROR_CODE_CONNECT_SERVICE,
@@ -371,7 +370,7 @@ public class DeviceConnector : IDeviceConnector
         // MaintainConnection keeps the GATT session open between calls, so the link does not drop
         // while the data link is idle.
         gattService.Session.MaintainConnection = true;
-        var pchmpUpCharacteristicUuid = Guid.Parse("9313B261-84D8-45D1-8CCB-BBB3B185AA28");
+        var pchmpUpCharacteristicUuid = Guid.Parse(DEVICE_UUIDS.CHARACTERISTIC_PCHMP_UP);
         GattCharacteristic characteristic;
         try
         {

@@ -29,8 +29,8 @@ namespace QUARAREL.Device.Communication.Windows10.DataLinks
         private readonly List<byte[]> _btFrameBuffer = new List<byte[]>();
         private readonly List<byte> _btFrameBufferChunk = new List<byte>();
         private bool _disposed;
-        public int ConnectionKind => 1;
-        public int ConnectionProtocol => 1;
+        public int ConnectionKind => (int)ConnectionKindEnum.Classic;
+        public int ConnectionProtocol => Communication.ConnectionProtocol.Dccp1;
         public int BlocksReady => _btFrameBuffer.Count;
         public BluetoothClassicDataLink(BluetoothDevice btDevice, StreamSocket socket)
         {
@@ -95,8 +95,8 @@ namespace QUARAREL.Device.Communication.Windows10.DataLinks
                     // as any bytes arrive, so one pass may hold less than a frame or more than
                     // one.
                     await _reader.LoadAsync(charCount);
-                    var receivedProtocol = _reader.ReadBuffer(_reader.UnconsumedBufferLength).ToArray();
-                    data.AddRange(receivedProtocol);
+                    var receivedBytes = _reader.ReadBuffer(_reader.UnconsumedBufferLength).ToArray();
+                    data.AddRange(receivedBytes);
                 }
                 catch (Exception) { break; }
                 

@@ -221,7 +221,7 @@ namespace QUARAREL.Device.Communication.Windows10.DataLinks
             {
                 ErrorMessage = ExitCodes.TimeOutErrorString,
                 Success = false,
-                ErrorCode = (int)ExitCodes.TimeOutErrorCode
+                ErrorCode = ExitCodes.TimeOutErrorCode
             };
         }
 
@@ -266,7 +266,7 @@ namespace QUARAREL.Device.Communication.Windows10.DataLinks
                 {
                     Success = false,
                     ErrorMessage = "Computer Already Disconnected",
-                    ErrorCode = (int)ExitCodes.DataLinkComputerAlreadyDisconnected
+                    ErrorCode = ExitCodes.DataLinkComputerAlreadyDisconnected
                 };
             }
 

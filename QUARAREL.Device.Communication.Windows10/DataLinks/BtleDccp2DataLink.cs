@@ -20,7 +20,7 @@ public class BtleDccp2DataLink : IDeviceDataLink, IDisposable
     public const int CHUNK_FAIL = 13;
     public const int TASK_DELAY_MS = 100;
     public const int HEADER_OFFSET_BYTES = 0;
-    private IChunkedReceiveBuffer _recieverBuffer;
+    private IChunkedReceiveBuffer _receiveBuffer;
 
     public int ConnectionKind => (int)ConnectionKindEnum.LINKED;
     public int ConnectionProtocol => (int)ConnectionProtocolEnum.DCCP2;
@@ -49,7 +49,7 @@ public class BtleDccp2DataLink : IDeviceDataLink, IDisposable
         _listenerCharacteristic.ValueChanged       += OnBtleValueChanged;
         Logger.Info($"DCCP2[{_instanceId}] ctor: device=[{_bluetoothLEDevice.DeviceId}] addr=[{_bluetoothLEDevice.BluetoothAddress:X}] readChar=[{_listenerCharacteristic.Uuid}] writeChar=[{_writeCharacteristic.Uuid}]");
 
-        _recieverBuffer = new DiveCanDccp2ReceiveBuffer();
+        _receiveBuffer = new DiveCanDccp2ReceiveBuffer();
     }
 
     public void DisconnectCallback(BluetoothLEDevice sender, object args)
@@ -124,7 +124,7 @@ public class BtleDccp2DataLink : IDeviceDataLink, IDisposable
     {
         // Chunk size follows the negotiated PDU size of the session, so a larger MTU yields fewer
         // writes per message.
-        return DiveCanDccp2Chunker.ChunkData(bytes, (int) _writeCharacteristic.Service.Session.MaxPduSize);
+        return DiveCanDccp2Chunker.ChunkData(bytes, _writeCharacteristic.Service.Session.MaxPduSize);
     }
 
     public async Task<DataLinkReadResult<byte[]>> ReadFrameAsync(int timeoutMs)
@@ -181,19 +181,19 @@ public class BtleDccp2DataLink : IDeviceDataLink, IDisposable
     {
         var data = args.CharacteristicValue.ToArray();
         Logger.Spam("DCCP2DataLink.OnValue: " + data.ToHexString());
-        _recieverBuffer.OnData(data);
+        _receiveBuffer.OnData(data);
 
         // Chunks keep accumulating in the receive buffer until it reports a whole frame; only then
         // is anything queued or signalled.
-        if(!_recieverBuffer.Complete)
+        if(!_receiveBuffer.Complete)
             return;
         
         lock(_btFrameBufferLock)
         {
             // Data is queued before Reset so the buffer can start the next frame; both happen
             // under the lock so a reader never sees a half-reset state.
-            _btFrameBuffer.Add(_recieverBuffer.Data);
-            _recieverBuffer.Reset();
+            _btFrameBuffer.Add(_receiveBuffer.Data);
+            _receiveBuffer.Reset();
         }
         
         OnBlockReady?.Invoke(this, EventArgs.Empty);

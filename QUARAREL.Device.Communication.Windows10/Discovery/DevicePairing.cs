@@ -52,7 +52,7 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
             // 2 selects the low-energy branch of PairDeviceAsync.
             return await PairDeviceAsync(
                 addressString,
-                2,
+                ConnectorInformation.CONNECTION_KIND_BT_LE,
                 getBtlePinFunc);
         }
 
@@ -97,7 +97,7 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
         {
             // HexNumber accepts only bare hex digits, so an input with a "0x" prefix or with colon
             // or dash separators fails here with ErrorCode 1.
-            if (!ulong.TryParse(addressString, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.CurrentCulture, out ulong ui_address))
+            if (!ulong.TryParse(addressString, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.CurrentCulture, out ulong uiAddress))
             {
                 return new PairingResult
                 {
@@ -108,12 +108,12 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
             }
             switch (connectionType)
             {
-                case 2: // btle
+                case ConnectorInformation.CONNECTION_KIND_BT_LE: // btle
                     {
                         // Within this branch, address is rebuilt from the parsed value, so the
                         // host always sees the uppercase form without leading zeros.
-                        BluetoothLEDevice btledevice = await BluetoothLEDevice.FromBluetoothAddressAsync(ui_address);
-                        String address = ui_address.ToString("X");
+                        BluetoothLEDevice btledevice = await BluetoothLEDevice.FromBluetoothAddressAsync(uiAddress);
+                        String address = uiAddress.ToString("X");
 
                         // Only ProvidePin and ConfirmPinMatch are offered to the system. The
                         // handler still covers the other kinds in case one is requested.
@@ -218,9 +218,9 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
                         };
                     }
 
-                case 1: // classic
+                case ConnectorInformation.CONNECTION_KIND_BT_CLASSIC: // classic
                     {
-                        BluetoothDevice btdevice = await BluetoothDevice.FromBluetoothAddressAsync(ui_address);
+                        BluetoothDevice btdevice = await BluetoothDevice.FromBluetoothAddressAsync(uiAddress);
 
                         var result = await PairDevice(
                             btdevice?.DeviceInformation,
@@ -285,14 +285,14 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
 
             switch (connectionType)
             {
-                case 1: // classic
+                case ConnectorInformation.CONNECTION_KIND_BT_CLASSIC: // classic
                     {
                         var bluetoothDevice = await BluetoothDevice.FromBluetoothAddressAsync(uiAddress);
                         deviceInformation = bluetoothDevice?.DeviceInformation;
                         break;
                     }
 
-                case 2: // btle
+                case ConnectorInformation.CONNECTION_KIND_BT_LE: // btle
                     {
                         var bluetoothLeDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(uiAddress);
                         deviceInformation = bluetoothLeDevice?.DeviceInformation;
@@ -382,11 +382,9 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
 
             try
             {
-                var result = await device.Pairing.Custom.PairAsync(
+                return await device.Pairing.Custom.PairAsync(
                     acceptedPairingKinds,
                     DevicePairingProtectionLevel.EncryptionAndAuthentication);
-
-                return result;
             }
             catch (Exception)
             {
@@ -467,8 +465,8 @@ namespace QUARAREL.Device.Communication.Windows10.Discovery
                 return false;
             }
 
-            return MatchesProtocolMember("dccp2", bleDeviceName)
-                || MatchesProtocolMember("dccp2_storm", bleDeviceName);
+            return MatchesProtocolMember(Resources.ProtocolDccp2, bleDeviceName)
+                || MatchesProtocolMember(Resources.ProtocolDccp2Storm, bleDeviceName);
         }
 
         /// <summary>

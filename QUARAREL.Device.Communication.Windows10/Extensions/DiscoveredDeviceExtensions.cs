@@ -1,3 +1,4 @@
+using QUARAREL.Device.Communication.Connection;
 using QUARAREL.Device.Communication.Discovery;
 using System;
 using System.Collections.Generic;
@@ -36,7 +37,7 @@ namespace QUARAREL.Device.Communication.Windows10.Extensions
 
         // The same protocol GUIDs are compared in MapConnectionKind; both places must change
         // together.
-        if (protocolId.Value == Guid.Parse("e0cbf06c-cd8b-4647-bb8a-263b43f0f974"))
+        if (protocolId.Value == Guid.Parse(DEVICE_UUIDS.BtClassicProtocolId))
         {
 
           try
@@ -75,7 +76,7 @@ namespace QUARAREL.Device.Communication.Windows10.Extensions
             };
           }
         }
-        else if (protocolId.Value == Guid.Parse("bb7bb05e-5972-42b5-94fc-76eaa7084d49"))
+        else if (protocolId.Value == Guid.Parse(DEVICE_UUIDS.BtLeProtocolId))
         {
           try
           {
@@ -212,10 +213,10 @@ namespace QUARAREL.Device.Communication.Windows10.Extensions
 
     private static ConnectionKindEnum? MapConnectionKind(Guid protocolId)
     {
-      if (protocolId == Guid.Parse("e0cbf06c-cd8b-4647-bb8a-263b43f0f974"))
+      if (protocolId == Guid.Parse(DEVICE_UUIDS.BtClassicProtocolId))
         return ConnectionKindEnum.Classic;
 
-      if (protocolId == Guid.Parse("bb7bb05e-5972-42b5-94fc-76eaa7084d49"))
+      if (protocolId == Guid.Parse(DEVICE_UUIDS.BtLeProtocolId))
         return ConnectionKindEnum.Ble;
 
       return ConnectionKindEnum.Unknown;
