@@ -82,7 +82,7 @@ internal sealed class HumanConsoleCommandHandlers
 			return;
 		}
 		// An invalid type is reported but the request is still sent to the connector.
-		if (connectionType != 1 && connectionType != 2)
+		if (connectionType != ConnectorInformation.CONNECTION_KIND_BT_CLASSIC && connectionType != ConnectorInformation.CONNECTION_KIND_BT_LE)
 		{
 			System.Console.WriteLine("Invalid connection type:" + JsonConvert.SerializeObject(connectionType));
 			System.Console.WriteLine("Valid connection types are : 1 (Classic) or 2 (BTLE).");

@@ -27,10 +27,10 @@ internal sealed class HumanConsoleInterface
 		var deviceConnector = new DeviceConnector(pairing.GetPin);
 		var commandHandlers = new HumanConsoleCommandHandlers(discoverer, deviceConnector, connectedComputers, pairing);
 
-		_discoverer.OnDeviceDiscovered += DiscovererOnOnDeviceDiscovered;
-		_discoverer.OnScanFinished += DiscovererOnOnScanFinished;
-		_discoverer.OnDeviceRemoved += DiscovererOnOnDeviceRemoved;
-		_discoverer.OnDeviceUpdated += DiscovererOnOnDeviceUpdated;
+		_discoverer.OnDeviceDiscovered += DiscovererOnDeviceDiscovered;
+		_discoverer.OnScanFinished += DiscovererOnScanFinished;
+		_discoverer.OnDeviceRemoved += DiscovererOnDeviceRemoved;
+		_discoverer.OnDeviceUpdated += DiscovererOnDeviceUpdated;
 
 		RegisterCommands(commandHandlers);
 	}
@@ -106,22 +106,22 @@ internal sealed class HumanConsoleInterface
 		}
 	}
 
-	private void DiscovererOnOnScanFinished(object sender, ScanFinishedEventArgs e)
+	private void DiscovererOnScanFinished(object sender, ScanFinishedEventArgs e)
 	{
 		Console.WriteLine("Scan finished " + JsonConvert.SerializeObject(e));
 	}
 
-	private void DiscovererOnOnDeviceUpdated(object sender, DiscoveredDevice e)
+	private void DiscovererOnDeviceUpdated(object sender, DiscoveredDevice e)
 	{
 		Console.WriteLine("Updated: " + JsonConvert.SerializeObject(e));
 	}
 
-	private void DiscovererOnOnDeviceRemoved(object sender, DiscoveredDevice e)
+	private void DiscovererOnDeviceRemoved(object sender, DiscoveredDevice e)
 	{
 		Console.WriteLine("Removed: " + JsonConvert.SerializeObject(e));
 	}
 
-	private void DiscovererOnOnDeviceDiscovered(object sender, DiscoveredDevice e)
+	private void DiscovererOnDeviceDiscovered(object sender, DiscoveredDevice e)
 	{
 		Console.WriteLine("Discovered: " + JsonConvert.SerializeObject(e));
 	}

@@ -49,7 +49,7 @@ namespace QUARAREL.Device.CLIConsole
 						// Catalog upload is handled here and never reaches the bridge; a
 						// non-SetCatalogCommand loads from an empty string.
 						Resources.Catalog = OperationCatalogSupport.LoadCatalogFromJson(
-							((command as SetCatalogCommand)?.Json) ?? string.Empty);
+							(command as SetCatalogCommand)?.Json ?? string.Empty);
 						_jsonInterface.Emitter.Emit(command.ReceiptNumber, true);
 						// In a do-while, continue still evaluates the quit condition before
 						// reading the next line.
